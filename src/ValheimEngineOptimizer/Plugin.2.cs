@@ -7,6 +7,7 @@ using HarmonyLib;
 using UnityEngine;
 using ValheimEngineOptimizer.Modules;
 using ValheimEngineOptimizer.Modules.AutoProfile;
+using ValheimEngineOptimizer.Modules.Cache;
 
 namespace ValheimEngineOptimizer
 {
@@ -15,7 +16,7 @@ namespace ValheimEngineOptimizer
     /// stay compile-time constants.
     /// </summary>
     [BepInPlugin(ModGUID, ModName, ModVersion)]
-    public class Plugin : BaseUnityPlugin
+    public partial class Plugin : BaseUnityPlugin
     {
         /// <summary>
         /// This GUID is also the Harmony instance id (see Awake) and the owner id passed to the
@@ -27,93 +28,17 @@ namespace ValheimEngineOptimizer
         public const string ModVersion = "8.3.4";
 
         /// <summary>
-        /// Assigned first thing in Awake, so other code may read it only after this plugin has
-        /// woken.
-        /// </summary>
-        public static Plugin Instance { get; private set; }
-        /// <summary>
-        /// Every patch goes through this one instance, so UnpatchSelf in OnDestroy removes exactly
-        /// the patches made under ModGUID.
-        /// </summary>
-        private Harmony _harmony;
-        /// <summary>
         /// Kept so OnDestroy can tear down the scene optimizer object, which DontDestroyOnLoad
         /// would otherwise keep alive across scene loads.
         /// </summary>
         private GameObject _sceneOptimizers;
 
-        // Configurations
-        public static ConfigEntry<int> AsyncUploadBufferMB;
-        public static ConfigEntry<int> AsyncUploadTimeSliceMs;
-        public static ConfigEntry<ProcessPriorityMode> ProcessPriority;
-        public static ConfigEntry<KeyCode> MenuHotkey;
-        public static ConfigEntry<KeyCode> BatchHotkey;
-        public static ConfigEntry<bool> SkipIntro;
-        public static ConfigEntry<bool> GcControlEnabled;
-        public static ConfigEntry<bool> JitWarmupEnabled;
-        public static ConfigEntry<bool> AsyncSaveEnabled;
-
-        public static ConfigEntry<bool> FrameBudgetGuardEnabled;
-        public static ConfigEntry<float> FrameBudgetThresholdMs;
-        public static ConfigEntry<float> FrameBudgetThrottledDelta;
-        public static ConfigEntry<float> FrameBudgetNormalDelta;
-        public static ConfigEntry<bool> PlayerUnscaledAnimations;
-
-        public static ConfigEntry<bool> VegetationSpawnOptimized;
+        // Configurations (the other entries are declared in Plugin.cs)
         public static ConfigEntry<float> VegetationSpawnBudgetMs;
-
         public static ConfigEntry<bool> TerrainMeshLodEnabled;
         public static ConfigEntry<float> CameraFarClipDistance;
         public static ConfigEntry<float> LodTransitionDistanceMult;
         public static ConfigEntry<float> FogDistanceMultiplier;
-        public static ConfigEntry<float> DefaultLayerCullDist;
-        public static ConfigEntry<float> SceneLODFarDist;
-
-        public static ConfigEntry<bool> GPUInstancingEnabled;
-        public static ConfigEntry<bool> StaticBatchingEnabled;
-        public static ConfigEntry<bool> StaticBatchingAutoRun;
-        public static ConfigEntry<float> StaticBatchingSettleCooldown;
-        public static ConfigEntry<int> StaticBatchingMaxPerFrame;
-        public static ConfigEntry<string> SavedBatchPoints;
-
-        public static ConfigEntry<bool> LODGenerationEnabled;
-        public static ConfigEntry<float> LOD1Quality;
-        public static ConfigEntry<float> LOD2Quality;
-        public static ConfigEntry<int> LODMinVertexCount;
-        public static ConfigEntry<bool> VanillaCameraCacheEnabled;
-
-        public static ConfigEntry<bool> MipmapStreamingEnabled;
-        public static ConfigEntry<int> MipmapStreamingBudgetMB;
-        public static ConfigEntry<int> MipmapStreamingMaxLevelReduction;
-        public static ConfigEntry<bool> TextureOptimizationEnabled;
-        public static ConfigEntry<float> TextureDownscaleMultiplier;
-
-        public static ConfigEntry<bool> TorchOptimizerEnabled;
-        public static ConfigEntry<float> TorchParticleLifetime;
-        public static ConfigEntry<bool> SmokeOptimizationEnabled;
-        public static ConfigEntry<bool> ObjectPoolingEnabled;
-
-        public static ConfigEntry<bool> LightCullingEnabled;
-
-        public static ConfigEntry<bool> AiOptimizationEnabled;
-        public static ConfigEntry<float> PathCacheDistance;
-        public static ConfigEntry<int> MaxPathRequestsPerFrame;
-        public static ConfigEntry<bool> CharacterPhysicsLODEnabled;
-        public static ConfigEntry<float> CharacterPhysicsLODNearDist;
-        public static ConfigEntry<float> CharacterPhysicsLODFarDist;
-
-        public static ConfigEntry<bool> TamedIdleEnabled;
-        public static ConfigEntry<float> TamedIdleDistanceFromCombat;
-        public static ConfigEntry<float> TamedIdleBaseDetectionRadius;
-        public static ConfigEntry<bool> TamedIdleDisableColliders;
-        public static ConfigEntry<float> TamedIdleWakeUpDistance;
-
-        public static ConfigEntry<bool> ZDOSmartSortingEnabled;
-        public static ConfigEntry<bool> MinimapOptimizationEnabled;
-
-        public static ConfigEntry<bool> ChunkyEnabled;
-        public static ConfigEntry<float> ChunkyGenDelay;
-        public static ConfigEntry<int> ChunkyMinFPS;
 
         /// <summary>
         /// Shorthand for localized description text. The argument order is always English, Russian,
@@ -175,6 +100,8 @@ namespace ValheimEngineOptimizer
             // Runtime dispatch and the conflict guard start only after the file is saved, so they
             // see final, migrated values.
             RuntimeConfigDispatcher.Initialize(Config);
+            // Copied before the guard starts, so the isolations it decides are not overwritten.
+            SyncConfigToModules();
             // The guard receives the shared Harmony instance. It must be initialised before the
             // patch loop below, which queries it for every patch type.
             ModConflictGuard.Initialize(Config, _harmony);
@@ -202,6 +129,11 @@ namespace ValheimEngineOptimizer
                 GameObject chunkyGo = new GameObject("_VPO_ChunkyManager");
                 chunkyGo.AddComponent<ChunkyManager>();
                 DontDestroyOnLoad(chunkyGo);
+            }
+
+            if (TerrainMeshCacheEnabled.Value)
+            {
+                TerrainMeshCache.Initialize();
             }
 
             if (LODGenerationEnabled.Value)
@@ -324,6 +256,8 @@ namespace ValheimEngineOptimizer
             string s5 = "5. Vegetation & Terrain";
             VegetationSpawnOptimized = Config.Bind(ConfigLocalization.Name(s5, "5. Растительность и Ландшафт", "5. Рослинність та Ландшафт", "5. Vegetación y Terreno"), ConfigLocalization.Name("Vegetation Spawn Slicing", "Тайм-слайсинг спавна растительности", "Тайм-слайсинг спавну рослинності", "Distribución de Generación de Flora"), false, T("Distributes heavy vegetation generation across multiple frames.", "Распределяет спавн деревьев и кустов по кадрам без зависания игры.", "Розподіляє спавн дерев та кущів по кадрах без зависання гри.", "Distribuye la generación de árboles y plantas en varios fotogramas."));
             VegetationSpawnBudgetMs = Config.Bind(ConfigLocalization.Name(s5, "5. Растительность и Ландшафт", "5. Рослинність та Ландшафт", "5. Vegetación y Terreno"), ConfigLocalization.Name("Vegetation Spawn Budget (ms)", "Бюджет спавна растительности (мс)", "Бюджет спавну рослинності (мс)", "Presupuesto de Flora (ms)"), 3.5f, new ConfigDescription(T("Time budget per frame in milliseconds allocated for vegetation placement near player.", "Лимит времени в миллисекундах на кадр для генерации растительности вблизи игрока.", "Ліміт часу в мілісекундах на кадр для генерації рослинності поблизу гравця.", "Tiempo asignado por fotograma en milisegundos para generar vegetación."), new AcceptableValueRange<float>(0.5f, 10f)));
+            TerrainMeshCacheEnabled = Config.Bind(ConfigLocalization.Name(s5, "5. Растительность и Ландшафт", "5. Рослинність та Ландшафт", "5. Vegetación y Terreno"), ConfigLocalization.Name("Terrain Mesh Cache", "Кэш мешей ландшафта", "Кеш мешів ландшафту", "Caché de Mallas de Terreno"), true, T("Caches heightmap geometry in RAM.", "Кэширует меши карт высот в оперативной памяти.", "Кешує меші карт висот в оперативній пам'яті.", "Almacena en caché mallas de terreno."));
+            TerrainMeshCacheMaxMB = Config.Bind(ConfigLocalization.Name(s5, "5. Растительность и Ландшафт", "5. Рослинність та Ландшафт", "5. Vegetación y Terreno"), ConfigLocalization.Name("Terrain Cache Max Memory (MB)", "Макс. память кэша ландшафта (МБ)", "Макс. пам'ять кешу ландшафту (МБ)", "Memoria Máxima de Caché de Terreno (MB)"), 32, new ConfigDescription(T("Max RAM budget for terrain mesh cache.", "Лимит памяти RAM под кэш мешей карт высот.", "Ліміт пам'яті RAM під кеш мешів карт висот.", "Límite de RAM para el caché de terreno."), new AcceptableValueRange<int>(8, 256)));
             TerrainMeshLodEnabled = Config.Bind(ConfigLocalization.Name(s5, "5. Растительность и Ландшафт", "5. Рослинність та Ландшафт", "5. Vegetación y Terreno"), ConfigLocalization.Name("Distant Terrain LOD Improvements", "Улучшение дальности ландшафта", "Покращення дальності ландшафту", "Mejora de Terreno Distante"), true, T("Enables extended camera horizon and seamless terrain LOD blending.", "Включает увеличенную дальность обзора камеры и плавный переход лодов гор.", "Вмикає збільшену дальність огляду камери та плавний перехід лодів гір.", "Habilita horizonte ampliado de cámara y transición suave de LOD."));
             CameraFarClipDistance = Config.Bind(ConfigLocalization.Name(s5, "5. Растительность и Ландшафт", "5. Рослинність та Ландшафт", "5. Vegetación y Terreno"), ConfigLocalization.Name("Camera Far Clip Distance (m)", "Дальность горизонта камеры (м)", "Дальність горизонту камери (м)", "Distancia del Plano Lejano de Cámara (m)"), 2000f, new ConfigDescription(T("Max draw distance for camera view (vanilla is ~2000m).", "Максимальная дальность прорисовки камеры (в ваниле ~2000м).", "Максимальна дальність промальовування камери (у ванілі ~2000м).", "Distancia máxima de visión de cámara (vanilla ~2000m)."), new AcceptableValueRange<float>(1500f, 5000f)));
             // The multiplier scales the default blend radius. For example, 1.25 × about 180 m
@@ -410,7 +344,7 @@ namespace ValheimEngineOptimizer
             }
             // Removes only patches registered under ModGUID. The null check covers a destroy that
             // happens before Awake created the instance.
-            _harmony?.UnpatchSelf();
+            _harmony?.UnpatchAll(ModGUID);
         }
     }
 }

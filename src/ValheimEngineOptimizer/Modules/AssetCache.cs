@@ -5,7 +5,7 @@ using UnityEngine;
 using BepInEx;
 using Debug = UnityEngine.Debug;
 
-namespace ValheimEngineOptimizer.Modules
+namespace ValheimEngineOptimizer.Modules.Cache
 {
     public static class AssetCache
     {

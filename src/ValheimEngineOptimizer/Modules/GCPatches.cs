@@ -147,11 +147,13 @@ namespace ValheimEngineOptimizer.Modules
         private delegate bool InAttackDelegate(Player player);
     }
 
+    [HarmonyPatch(typeof(GC), nameof(GC.Collect), new Type[0])]
     public static class GCCollectPatch
     {
         /// <summary>
         /// Returns false, which skips the collection, only while the player is busy.
         /// </summary>
+        [HarmonyPrefix]
         private static bool PreventGCWhenPlayerIsBusy()
         {
             if (!GCPatches.Enabled) return true;

@@ -60,7 +60,7 @@ namespace ValheimEngineOptimizer.Modules
         {
             ConfigEntry<int> revision = config.Bind("State", "Large Scene Defaults Revision", 0, "Internal migration version.");
             // Revision 1 means this migration is done; it is raised to 1 at the end, including
-            // when the preset is not Low.
+            // when the preset is not Normal.
             if (revision.Value >= 1) return;
             string backup = config.ConfigFilePath + ".pre-8.1.0.bak";
             // An existing backup is never overwritten, so the first copy taken is kept across
@@ -70,7 +70,7 @@ namespace ValheimEngineOptimizer.Modules
                 catch (Exception exception) { UnityEngine.Debug.LogWarning("[VPO Config] Cannot back up previous settings: " + exception.Message); }
             // Unlike Initialize, this reads SelectedPreset.Value directly, so it must already be
             // bound.
-            if (AutoProfile.AutoOptimizationManager.SelectedPreset.Value == AutoProfile.OptimizationPreset.Low)
+            if (AutoProfile.AutoOptimizationManager.SelectedPreset.Value == AutoProfile.OptimizationPreset.Normal)
             {
                 // Only values still equal to the old default are replaced; user-chosen values
                 // stay, e.g. 3000 becomes 2000 but 2500 stays.

@@ -260,7 +260,7 @@ public static class RuntimeConfigDispatcher
         {
             AutoProfile.AutoOptimizationManager.ApplyPreset(
                 AutoProfile.AutoOptimizationManager.SelectedPreset.Value, 
-                runInitialAudit: true
+                saveAsync: true
             );
             return;
         }

@@ -9,7 +9,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-namespace ValheimEngineOptimizer.Modules
+namespace ValheimEngineOptimizer.Modules.Cache
 {
     public struct TerrainCacheKey : IEquatable<TerrainCacheKey>
     {

@@ -16,7 +16,7 @@ using System.Reflection;
 using HarmonyLib;
 using UnityEngine;
 
-namespace ValheimEngineOptimizer.Modules
+namespace ValheimEngineOptimizer.Modules.Cache
 {
 
     /// <summary>

@@ -26,8 +26,8 @@ namespace ValheimEngineOptimizer.Modules
             {
                 QualitySettings.streamingMipmapsActive = true;
                 QualitySettings.streamingMipmapsAddAllCameras = true;
-                // Clamped to the range 0 to 3, so a setting of 5 drops at most three mip levels.
-                QualitySettings.streamingMipmapsMaxLevelReduction = Mathf.Clamp(MipmapStreamingMaxLevelReduction, 0, 3);
+                // Clamped to 0..4 levels of mip reduction under memory pressure.
+                QualitySettings.streamingMipmapsMaxLevelReduction = Mathf.Clamp(MipmapStreamingMaxLevelReduction, 0, 4);
                 QualitySettings.streamingMipmapsRenderersPerFrame = 512;
 
                 int budgetMB = MipmapStreamingBudgetMB;

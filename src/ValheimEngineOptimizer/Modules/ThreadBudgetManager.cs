@@ -6,6 +6,7 @@ using HarmonyLib;
 using System;
 using System.Threading;
 using UnityEngine;
+using ThreadPriority = System.Threading.ThreadPriority;
 
 namespace ValheimEngineOptimizer.Modules
 {

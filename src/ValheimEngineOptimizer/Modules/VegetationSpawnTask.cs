@@ -163,10 +163,28 @@ namespace ValheimEngineOptimizer.Modules
                 }
             }
 
+            float cap = budgetMs;
+            float maxBudget = (float)ZoneSystemPlaceVegetationPatch.MaxBudgetMs;
+
+            if (Player.m_localPlayer != null)
+            {
+                float sqrDist = (Player.m_localPlayer.transform.position - _zoneCenterPos).sqrMagnitude;
+                // 6400 is 80 squared: within 80 units of the player, or with no player, the budget
+                // rises to at least MaxBudgetMs.
+                if (sqrDist < 6400f)
+                {
+                    cap = Mathf.Max(budgetMs, maxBudget);
+                }
+            }
+            else
+            {
+                cap = Mathf.Max(budgetMs, maxBudget);
+            }
+
             long startTicks = Stopwatch.GetTimestamp();
             // Converts the millisecond budget into Stopwatch ticks; with a 10 MHz clock, 2 ms
             // gives 2 × 10,000 = 20,000 ticks.
-            long maxDurationTicks = (long)(budgetMs * (Stopwatch.Frequency / 1000.0));
+            long maxDurationTicks = (long)(cap * (Stopwatch.Frequency / 1000.0));
 
             while (_currentVegIndex < _vegetationList.Count)
             {

@@ -18,6 +18,7 @@ namespace ValheimEngineOptimizer.Modules
     public static class ZoneSystemPlaceVegetationPatch
     {
         public static bool Enabled = true;
+        public static float MaxBudgetMs = 3.5f;
 
         [HarmonyPrefix]
         private static bool PlaceVegetation_Prefix(ZoneSystem __instance, Vector2s zoneID, Vector3 zoneCenterPos,

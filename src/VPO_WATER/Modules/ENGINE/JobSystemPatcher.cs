@@ -22,7 +22,7 @@ namespace VPO_WATER.Modules.ENGINE
 
             if (workerCountProperty != null && workerCountProperty.CanWrite)
             {
-                // A positive request is written as given, with no upper bound applied here.
+                // A positive request is written as given, up to the maximum applied below.
                 int target = requestedWorkers;
                 // Zero or negative means use the maximum: the reported maximum worker count if
                 // that property exists, otherwise the processor count, and never below 1.
@@ -35,7 +35,9 @@ namespace VPO_WATER.Modules.ENGINE
                         : SystemInfo.processorCount;
                     target = Mathf.Max(1, maxCount);
                 }
-                workerCountProperty.SetValue(null, target, null);
+                int maxLimit = maxCountProperty != null ? (int)maxCountProperty.GetValue(null, null) : SystemInfo.processorCount;
+                // Requests above the maximum are capped, e.g. 32 with a maximum of 15 gives 15.
+                workerCountProperty.SetValue(null, Mathf.Clamp(target, 0, maxLimit), null);
             }
         }
     }

@@ -1,0 +1,61 @@
+/*
+ * Sits on each pooled instance: its prefab hash, whether it is handed out, and the components that
+ * ObjectPoolManager stops and restarts when the instance is returned and reused.
+ */
+using UnityEngine;
+
+namespace ValheimEngineOptimizer.Modules
+{
+    public class PooledObject : MonoBehaviour
+    {
+        public int PrefabHash { get; private set; }
+        public bool IsInUse { get; private set; }
+        public GameObject CachedGameObject { get; private set; }
+        public Transform CachedTransform { get; private set; }
+        public ZNetView CachedZNetView { get; private set; }
+        public Rigidbody[] CachedRigidbodies { get; private set; }
+        public ParticleSystem[] CachedParticles { get; private set; }
+        public AudioSource[] CachedAudios { get; private set; }
+        public TrailRenderer[] CachedTrails { get; private set; }
+        private TimedDestruction[] _timedDestructions;
+
+        private void Awake()
+        {
+            CachedGameObject = gameObject;
+            CachedTransform = transform;
+            CachedZNetView = GetComponentInChildren<ZNetView>(true);
+            CachedRigidbodies = GetComponentsInChildren<Rigidbody>(true);
+            CachedParticles = GetComponentsInChildren<ParticleSystem>(true);
+            CachedAudios = GetComponentsInChildren<AudioSource>(true);
+            CachedTrails = GetComponentsInChildren<TrailRenderer>(true);
+            _timedDestructions = GetComponentsInChildren<TimedDestruction>(true);
+        }
+
+        /// <summary>
+        /// A prewarmed instance waits in its pool queue, not handed out.
+        /// </summary>
+        public void PrewarmSetup(int prefabHash) { PrefabHash = prefabHash; IsInUse = false; }
+
+        public void Initialize(int prefabHash) { PrefabHash = prefabHash; IsInUse = true; }
+
+        public void MarkAsAvailable() { IsInUse = false; }
+
+        /// <summary>
+        /// Drops the pending self-destruct timers, so a parked instance is not destroyed.
+        /// </summary>
+        public void CancelTimedDestruction()
+        {
+            foreach (TimedDestruction timed in _timedDestructions)
+                if (timed != null) timed.CancelInvoke();
+        }
+
+        /// <summary>
+        /// Starts the self-destruct timers again for the reused instance, as a fresh spawn would.
+        /// </summary>
+        public void RestartTimedDestruction()
+        {
+            foreach (TimedDestruction timed in _timedDestructions)
+                if (timed != null && timed.m_timeout > 0f) timed.Invoke(nameof(TimedDestruction.DestroyNow), timed.m_timeout);
+        }
+    }
+}
