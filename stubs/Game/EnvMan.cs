@@ -29,8 +29,6 @@ public class EnvMan : MonoBehaviour
         if (instance == this) instance = null;
     }
 
-    public EnvSetup GetCurrentEnvironment() => m_currentEnv;
-
     void Update()
     {
         if (m_environments.Count == 0) return;

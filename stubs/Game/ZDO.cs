@@ -11,7 +11,6 @@ public struct ZDOID : IEquatable<ZDOID>
     public long UserID;
     public uint ID;
     public ZDOID(long userID, uint id) { UserID = userID; ID = id; }
-    public bool IsNone() => UserID == 0L && ID == 0u;
     public bool Equals(ZDOID o) => UserID == o.UserID && ID == o.ID;
     public override bool Equals(object o) => o is ZDOID z && Equals(z);
     public override int GetHashCode() => UserID.GetHashCode() ^ (int)ID * 486187739;
@@ -87,14 +86,12 @@ public class ZDO
     public void Set(string name, bool value) => SetData(name, value);
     public void Set(string name, string value) => SetData(name, value);
     public void Set(string name, Vector3 value) => SetData(name, value);
-    public void Set(string name, Quaternion value) => SetData(name, value);
     public float GetFloat(string name, float defaultValue = 0f) => GetData(name, defaultValue);
     public int GetInt(string name, int defaultValue = 0) => GetData(name, defaultValue);
     public long GetLong(string name, long defaultValue = 0L) => GetData(name, defaultValue);
     public bool GetBool(string name, bool defaultValue = false) => GetData(name, defaultValue);
     public string GetString(string name, string defaultValue = "") => GetData(name, defaultValue);
     public Vector3 GetVec3(string name, Vector3 defaultValue) => GetData(name, defaultValue);
-    public Quaternion GetQuaternion(string name, Quaternion defaultValue) => GetData(name, defaultValue);
     public bool HasData(string name) => m_data.ContainsKey(name.GetStableHashCode());
 
     void SetData(string name, object value)
@@ -125,7 +122,6 @@ public class ZDO
                 case bool b: w.Write((byte)3); w.Write(b); break;
                 case string s: w.Write((byte)4); w.Write(s); break;
                 case Vector3 v: w.Write((byte)5); w.Write(v.x); w.Write(v.y); w.Write(v.z); break;
-                case Quaternion q: w.Write((byte)6); w.Write(q.x); w.Write(q.y); w.Write(q.z); w.Write(q.w); break;
             }
         }
     }

@@ -42,10 +42,6 @@ public class ZNetScene : MonoBehaviour
 
     public GameObject GetPrefab(string name) => GetPrefab(name.GetStableHashCode());
     public GameObject GetPrefab(int hash) => m_namedPrefabs.TryGetValue(hash, out GameObject go) ? go : null;
-    public int GetPrefabHash(GameObject go) => go.name.GetStableHashCode();
-    public int NrOfInstances() => m_instances.Count;
-    public bool HaveInstance(ZDO zdo) => m_instances.ContainsKey(zdo);
-    public ZNetView FindInstance(ZDO zdo) => m_instances.TryGetValue(zdo, out ZNetView v) ? v : null;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void AddInstance(ZDO zdo, ZNetView nview)

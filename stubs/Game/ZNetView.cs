@@ -6,10 +6,8 @@ public class ZNetView : MonoBehaviour
 {
     public static ZDO m_initZDO;
     public static bool m_ghostInit;
-    public bool m_persistent = true;
     public bool m_distant;
     public ZDO.ObjectType m_type;
-    public bool m_syncInitialScale;
     public ZDO m_zdo;
     public bool m_ghost;
 
@@ -30,7 +28,6 @@ public class ZNetView : MonoBehaviour
             m_zdo.SetRotation(transform.rotation);
             m_zdo.SetType(m_type);
             m_zdo.SetDistant(m_distant);
-            if (m_syncInitialScale) m_zdo.Set("scale", transform.localScale);
             if (m_ghostInit)
             {
                 m_ghost = true;
@@ -56,7 +53,6 @@ public class ZNetView : MonoBehaviour
     public bool IsOwner() => IsValid() && m_zdo.IsOwner();
     public ZDO GetZDO() => m_zdo;
     public void ResetZDO() => m_zdo = null;
-    public void ClaimOwnership() { if (IsValid() && ZDOMan.instance != null) m_zdo.SetOwner(ZDOMan.instance.m_sessionID); }
 
     public void SetLocalScale(Vector3 scale)
     {

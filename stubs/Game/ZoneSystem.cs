@@ -51,8 +51,6 @@ public class ZoneSystem : MonoBehaviour
         public string AltBiomeParent;
     }
 
-    class ZoneData { public GameObject m_root; }
-
     public const float ZoneSize = 64f;
     public static ZoneSystem instance;
     public List<ZoneVegetation> m_vegetation = new List<ZoneVegetation>();
@@ -61,7 +59,7 @@ public class ZoneSystem : MonoBehaviour
     public int m_activeDistantArea = 1;
     public Material m_terrainMaterial;
     public int m_terrainLayer, m_blockRayMask, m_solidRayMask;
-    readonly Dictionary<Vector2s, ZoneData> m_zones = new Dictionary<Vector2s, ZoneData>();
+    readonly Dictionary<Vector2s, GameObject> m_zones = new Dictionary<Vector2s, GameObject>();
     readonly HashSet<Vector2s> m_generatedZones = new HashSet<Vector2s>();
     readonly List<Vector2s> m_tempRemove = new List<Vector2s>();
     Heightmap m_distantLod;
@@ -105,7 +103,7 @@ public class ZoneSystem : MonoBehaviour
                     var id = new Vector2s(center.x + dx, center.y + dy);
                     if (m_zones.ContainsKey(id)) continue;
                     SpawnZone(id, SpawnMode.Full, out GameObject root);
-                    m_zones[id] = new ZoneData { m_root = root };
+                    m_zones[id] = root;
                     return;
                 }
     }
@@ -117,7 +115,7 @@ public class ZoneSystem : MonoBehaviour
             if (Math.Max(Math.Abs(kv.Key.x - center.x), Math.Abs(kv.Key.y - center.y)) > m_activeArea + 1) m_tempRemove.Add(kv.Key);
         foreach (Vector2s id in m_tempRemove)
         {
-            if (m_zones[id].m_root != null) Destroy(m_zones[id].m_root);
+            if (m_zones[id] != null) Destroy(m_zones[id]);
             m_zones.Remove(id);
         }
     }
@@ -146,7 +144,6 @@ public class ZoneSystem : MonoBehaviour
         return hm;
     }
 
-    public bool IsZoneLoaded(Vector2s id) => m_zones.ContainsKey(id);
     public bool IsZoneGenerated(Vector2s id) => m_generatedZones.Contains(id);
 
     public bool IsActiveAreaLoaded()
