@@ -19,8 +19,15 @@ namespace ValheimEngineOptimizer.Modules
         public TrailRenderer[] CachedTrails { get; private set; }
         private TimedDestruction[] _timedDestructions;
 
-        private void Awake()
+        private void Awake() { Cache(); }
+
+        /// <summary>
+        /// A component added to an inactive prewarmed copy gets no Awake until its first use, and
+        /// Initialize runs before that Awake, so every entry point fills the caches once.
+        /// </summary>
+        private void Cache()
         {
+            if (CachedGameObject != null) return;
             CachedGameObject = gameObject;
             CachedTransform = transform;
             CachedZNetView = GetComponentInChildren<ZNetView>(true);
@@ -33,10 +40,11 @@ namespace ValheimEngineOptimizer.Modules
 
         /// <summary>
         /// A prewarmed instance waits in its pool queue, not handed out.
+        /// The self-destruct timers its copy started are dropped; reuse starts them again.
         /// </summary>
-        public void PrewarmSetup(int prefabHash) { PrefabHash = prefabHash; IsInUse = false; }
+        public void PrewarmSetup(int prefabHash) { Cache(); PrefabHash = prefabHash; IsInUse = false; CancelTimedDestruction(); }
 
-        public void Initialize(int prefabHash) { PrefabHash = prefabHash; IsInUse = true; }
+        public void Initialize(int prefabHash) { Cache(); PrefabHash = prefabHash; IsInUse = true; }
 
         public void MarkAsAvailable() { IsInUse = false; }
 
