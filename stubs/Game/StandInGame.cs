@@ -13,11 +13,9 @@ public static class StandInGame
     static readonly Dictionary<string, GameObject> s_prefabs = new Dictionary<string, GameObject>();
     static readonly Dictionary<string, Material> s_materials = new Dictionary<string, Material>();
 
-    // The game's layers, as its project settings name them.
+    // The game's layers are its project settings (EngineLoop.LayerNames), known before the loader runs.
     static StandInGame()
     {
-        string[] layers = { "Default_small", "character", "piece", "terrain", "static_solid", "piece_nonsolid", "smoke", "vehicle", "effect" };
-        for (int i = 0; i < layers.Length; i++) EngineLoop.LayerNames[8 + i] = layers[i];
         EngineLoop.SceneBuilders[LoadingScene] = BuildLoadingScene;
         EngineLoop.SceneBuilders[StartScene] = BuildStartScene;
         EngineLoop.SceneBuilders[WorldScene] = BuildWorld;

@@ -10,8 +10,8 @@ namespace UnityEngine
     {
         // Builders run by LoadScene after the old scene's objects are gone, before sceneLoaded fires.
         public static readonly Dictionary<string, Action> SceneBuilders = new Dictionary<string, Action>();
-        // Layer names for LayerMask.NameToLayer/GetMask; the game fills its own.
-        public static readonly string[] LayerNames = { "Default", "TransparentFX", "Ignore Raycast", null, "Water", "UI", null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null };
+        // Layer names for LayerMask.NameToLayer/GetMask: the game's project settings, known before any script (or plug-in) runs.
+        public static readonly string[] LayerNames = { "Default", "TransparentFX", "Ignore Raycast", null, "Water", "UI", null, null, "Default_small", "character", "piece", "terrain", "static_solid", "piece_nonsolid", "smoke", "vehicle", "effect", null, null, null, null, null, null, null, null, null, null, null, null, null, null, null };
         public static GraphicsDeviceType GraphicsDevice = GraphicsDeviceType.Direct3D11;
         public static int GraphicsMemoryMB = 4096;
         public static bool BatchMode;
