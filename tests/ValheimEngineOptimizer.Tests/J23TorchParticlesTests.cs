@@ -1,0 +1,28 @@
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+namespace ValheimEngineOptimizer.Tests
+{
+    // J23: with the torch optimizer on, a placed torch's sparks, embers and puffs emit nothing and
+    // its flames live for the configured lifetime.
+    [Collection("Game")]
+    public class J23TorchParticlesTests
+    {
+        private readonly GameFixture _game;
+        public J23TorchParticlesTests(GameFixture game) { _game = game; }
+
+        [Fact]
+        public void TorchSecondaryParticlesAreOffAndFlamesAreShort()
+        {
+            _game.EnterWorld();
+            GameFixture.Frames(30);
+            GameObject torch = Piece.GetAllPieces().First(p => p.name.StartsWith("piece_groundtorch")).gameObject;
+            foreach (ParticleSystem ps in torch.GetComponentsInChildren<ParticleSystem>(true))
+            {
+                if (ps.name == "flames") Assert.Equal(Plugin.TorchParticleLifetime.Value, ps.main.startLifetime.constantMax);
+                else Assert.Equal(0, ps.particleCount);
+            }
+        }
+    }
+}
