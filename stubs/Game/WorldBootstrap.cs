@@ -111,6 +111,7 @@ public static class WorldBootstrap
         };
     }
 
+    // A tree, with its falling leaves.
     static GameObject Tree(string name, Color leaves, float height)
     {
         GameObject go = NetPrefab(name, ZDO.ObjectType.Default, false);
@@ -120,6 +121,7 @@ public static class WorldBootstrap
         for (int i = 0; i <= 9; i++) profile.Add(new Vector2(Mathf.Lerp(height * 0.22f, 0.05f, i / 9f), height * (0.3f + 0.7f * i / 9f)));
         AddModel(go, "model", Lathe(name, 24, profile), GetMaterial(name, leaves));
         go.AddComponent<BoxCollider>().size = new Vector3(0.7f, height * 0.3f, 0.7f);
+        AddChild(go, "leaves", new Vector3(0f, height * 0.7f, 0f)).AddComponent<ParticleSystem>();
         return go;
     }
 
