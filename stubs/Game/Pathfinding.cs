@@ -77,6 +77,10 @@ public class Pathfinding : MonoBehaviour
             if (mesh == null || hm.m_isDistantLod || !hm.GetBounds().Intersects(bounds)) continue;
             m_buildSources.Add(new NavMeshBuildSource { shape = NavMeshBuildSourceShape.Mesh, sourceObject = mesh, transform = hm.transform.localToWorldMatrix, area = 0 });
         }
+        // Static solid objects (rocks) add their collision meshes.
+        foreach (MeshCollider mc in FindObjectsByType<MeshCollider>(FindObjectsSortMode.None))
+            if (mc.sharedMesh != null && mc.gameObject.layer == LayerMask.NameToLayer("static_solid") && mc.bounds.Intersects(bounds))
+                m_buildSources.Add(new NavMeshBuildSource { shape = NavMeshBuildSourceShape.Mesh, sourceObject = mc.sharedMesh, transform = mc.transform.localToWorldMatrix, area = 0 });
         if (tile.m_data == null) tile.m_data = new NavMeshData((int)tile.m_type);
         var settings = new NavMeshBuildSettings { agentTypeID = (int)tile.m_type, agentRadius = tile.m_type == AgentType.TrollSize ? 1f : 0.4f, agentHeight = 2f };
         tile.m_build = NavMeshBuilder.UpdateNavMeshDataAsync(tile.m_data, settings, m_buildSources, bounds);

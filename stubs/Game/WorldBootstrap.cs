@@ -131,6 +131,10 @@ public static class WorldBootstrap
         go.layer = Layer("static_solid", 12);
         AddModel(go, "model", Sphere(name, 1.5f, 0.9f, 12), GetMaterial(name, Color.gray));
         go.AddComponent<BoxCollider>().size = new Vector3(3f, 1.8f, 3f);
+        // Its collision mesh lives on the GPU only (not readable), as world-generation meshes do.
+        Mesh collision = Sphere(name + "_collision", 1.5f, 0.9f, 6);
+        collision.UploadMeshData(true);
+        go.AddComponent<MeshCollider>().sharedMesh = collision;
         return go;
     }
 
