@@ -16,13 +16,18 @@ namespace ValheimEngineOptimizer.Tests
         public void TorchSecondaryParticlesAreOffAndFlamesAreShort()
         {
             _game.EnterWorld();
-            GameFixture.Frames(30);
-            GameObject torch = Piece.GetAllPieces().First(p => p.name.StartsWith("piece_groundtorch")).gameObject;
-            foreach (ParticleSystem ps in torch.GetComponentsInChildren<ParticleSystem>(true))
+            StandInWorld world = WorldPause.AtBase();
+            try
             {
-                if (ps.name == "flames") Assert.Equal(Plugin.TorchParticleLifetime.Value, ps.main.startLifetime.constantMax);
-                else Assert.Equal(0, ps.particleCount);
+                GameFixture.Frames(30);
+                Piece torch = Piece.GetAllPieces().First(p => p.name.StartsWith("piece_groundtorch"));
+                foreach (ParticleSystem ps in torch.GetComponentsInChildren<ParticleSystem>(true))
+                {
+                    if (ps.name == "flames") Assert.Equal(Plugin.TorchParticleLifetime.Value, ps.main.startLifetime.constantMax);
+                    else Assert.Equal(0, ps.particleCount);
+                }
             }
+            finally { world.enabled = true; }
         }
     }
 }

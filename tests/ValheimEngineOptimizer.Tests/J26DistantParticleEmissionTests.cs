@@ -17,9 +17,7 @@ namespace ValheimEngineOptimizer.Tests
         public void DistantTreeLeavesStopEmittingAndNearOnesKeepGoing()
         {
             _game.EnterWorld();
-            StandInWorld world = Object.FindObjectsByType<StandInWorld>(FindObjectsSortMode.None).Single();
-            world.enabled = false;
-            Player.m_localPlayer.SetMoveDir(Vector3.zero);
+            StandInWorld world = WorldPause.AtBase();
             Vector3 at = Player.m_localPlayer.transform.position;
             ZDO near = ZDOMan.instance.CreateNewZDO(StandInGame.Ground(at + new Vector3(40f, 0f, 0f)), "Beech1".GetStableHashCode());
             ZDO far = ZDOMan.instance.CreateNewZDO(StandInGame.Ground(at + new Vector3(-110f, 0f, 0f)), "Beech1".GetStableHashCode());

@@ -17,15 +17,13 @@ namespace ValheimEngineOptimizer.Tests
         public void TamedCreatureSleepsWhenIdleInBaseAndWakesWhenThePlayerComes()
         {
             _game.EnterWorld();
-            // The world's raids keep the wolves fighting; pause the world and clear the raiders.
-            StandInWorld world = Object.FindObjectsByType<StandInWorld>(FindObjectsSortMode.None).Single();
-            world.enabled = false;
+            // The world's raids keep the wolves fighting: pause it and clear the raiders.
+            StandInWorld world = WorldPause.AtBase();
             try
             {
                 foreach (Character c in Character.GetAllCharacters().Where(c => c.GetComponent<MonsterAI>() != null && !c.IsTamed()).ToList())
                     ZNetScene.instance.Destroy(c.gameObject);
                 Player player = Player.m_localPlayer;
-                player.SetMoveDir(Vector3.zero);
                 player.transform.position = StandInGame.Ground(world.m_base + new Vector3(0f, 0f, 20f));
                 Character wolf = null;
                 for (int i = 0; i < 1200 && wolf == null; i++)

@@ -17,20 +17,25 @@ namespace ValheimEngineOptimizer.Tests
         public void SupportIsReusedWhileNeighboursAreUnchangedAndRecomputedAfterAChange()
         {
             _game.EnterWorld();
-            long hits = StructureOptimizerPatches.CacheHits;
-            GameFixture.Frames(90);
-            Assert.True(StructureOptimizerPatches.CacheHits > hits, "no support result was reused");
-
-            // A piece resting on others loses its support once they stop carrying load.
+            StandInWorld world = WorldPause.AtBase();
             var all = WearNTear.GetAllInstances().ToList();
-            WearNTear carried = all.First(w => w.GetSupport() > 0f && w.GetSupport() < w.GetMaxSupport());
             try
             {
+                long hits = StructureOptimizerPatches.CacheHits;
+                GameFixture.Frames(90);
+                Assert.True(StructureOptimizerPatches.CacheHits > hits, "no support result was reused");
+
+                // A piece resting on others loses its support once they stop carrying load.
+                WearNTear carried = all.First(w => w.GetSupport() > 0f && w.GetSupport() < w.GetMaxSupport());
                 foreach (WearNTear w in all) if (w != carried) w.m_supports = false;
                 GameFixture.Frames(45);
                 Assert.Equal(0f, Traverse.Create(carried).Field<float>("m_support").Value);
             }
-            finally { foreach (WearNTear w in all) if (w != null) w.m_supports = true; }
+            finally
+            {
+                foreach (WearNTear w in all) if (w != null) w.m_supports = true;
+                world.enabled = true;
+            }
         }
     }
 }
