@@ -24,8 +24,8 @@ public class Smoke : MonoBehaviour
         m_body = GetComponent<Rigidbody>();
         m_renderer = GetComponentInChildren<Renderer>();
         s_smoke.Add(this);
-        // Too much smoke at once: the oldest puff starts to fade.
-        if (s_smoke.Count > MaxSmoke) s_smoke[0].StartFadeOut();
+        // Too much smoke at once: the oldest puff not yet fading starts to.
+        if (s_smoke.Count > MaxSmoke) s_smoke.Find(s => s.m_fadeTimer < 0f)?.StartFadeOut();
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -6,6 +6,12 @@ using UnityEngine.UI;
 using Object = UnityEngine.Object;
 using Random = UnityEngine.Random;
 
+namespace System.Runtime.CompilerServices
+{
+    [AttributeUsage(AttributeTargets.Method, Inherited = false)]
+    sealed class ModuleInitializerAttribute : Attribute { }
+}
+
 public static class StandInGame
 {
     public const string LoadingScene = "loading", StartScene = "start", WorldScene = "main";
@@ -13,11 +19,16 @@ public static class StandInGame
     static readonly Dictionary<string, GameObject> s_prefabs = new Dictionary<string, GameObject>();
     static readonly Dictionary<string, Material> s_materials = new Dictionary<string, Material>();
 
-    // The game's layers, as its project settings name them.
-    static StandInGame()
+    // The game's project settings (its layer names) are in place before any of its code runs.
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void ProjectSettings()
     {
         string[] layers = { "Default_small", "character", "piece", "terrain", "static_solid", "piece_nonsolid", "smoke", "vehicle", "effect" };
         for (int i = 0; i < layers.Length; i++) EngineLoop.LayerNames[8 + i] = layers[i];
+    }
+
+    static StandInGame()
+    {
         EngineLoop.SceneBuilders[LoadingScene] = BuildLoadingScene;
         EngineLoop.SceneBuilders[StartScene] = BuildStartScene;
         EngineLoop.SceneBuilders[WorldScene] = BuildWorld;
@@ -376,7 +387,7 @@ public class StandInWorld : MonoBehaviour
     public Vector3 m_base;
     public List<Vector3> m_buildSlots = new List<Vector3>();
     public MaterialFader m_water;
-    public float m_raidInterval = 6f, m_buildInterval = 2f, m_tripInterval = 40f, m_tripLength = 3.5f, m_fadeInterval = 6f;
+    public float m_raidInterval = 15f, m_buildInterval = 2f, m_tripInterval = 40f, m_tripLength = 3.5f, m_fadeInterval = 6f;
     float m_time, m_nextRaid = 0.5f, m_nextBuild = 1.5f, m_nextTrip = 4f, m_nextFade = 1f, m_pause;
     int m_buildStep, m_route, m_raids;
     bool m_away;
@@ -418,7 +429,7 @@ public class StandInWorld : MonoBehaviour
         if (wild >= 2) return;
         float a = Random.Range(0f, Mathf.PI * 2f);
         string kind = m_raids++ % 2 == 0 ? "Greyling" : "Skeleton";
-        Instantiate(ZNetScene.instance.GetPrefab(kind), StandInGame.Ground(m_base + new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a)) * 16f), Quaternion.identity);
+        Instantiate(ZNetScene.instance.GetPrefab(kind), StandInGame.Ground(m_base + new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a)) * 14f), Quaternion.identity);
     }
 
     // Stacks a wall on the base, tears the last one down, or puts up a beam with nothing under it (it falls).

@@ -1,0 +1,67 @@
+using System.Collections.Generic;
+using System.Linq;
+using BepInEx.Bootstrap;
+using HarmonyLib;
+using UnityEngine;
+using ValheimEngineOptimizer.Modules;
+using Xunit;
+using Xunit.Abstractions;
+using Xunit.Sdk;
+
+namespace ValheimEngineOptimizer.Tests
+{
+    // Runs after every other test, in name order: J7 isolates modules for good, and the last test
+    // unloads the plug-in (J1).
+    [Collection("Late")]
+    [TestCaseOrderer("ValheimEngineOptimizer.Tests.TestsByName", "ValheimEngineOptimizer.Tests")]
+    public class LateTests
+    {
+        private readonly GameFixture _game;
+        public LateTests(GameFixture game) { _game = game; }
+
+        private static bool ForeignPrefix() => true;
+
+        private static bool HasOurPatch(System.Reflection.MethodBase method)
+        {
+            Patches info = Harmony.GetPatchInfo(method);
+            return info != null && info.Prefixes.Concat(info.Postfixes).Concat(info.Transpilers).Concat(info.Finalizers)
+                .Any(p => p.PatchMethod.DeclaringType.Assembly == typeof(Plugin).Assembly);
+        }
+
+        [Fact]
+        public void Guard_KnownModAndForeignHookIsolateTheirModulesAtLateAudit()
+        {
+            var saveWorld = AccessTools.Method(typeof(ZNet), "SaveWorld");
+            new Harmony("com.example.othermod").Patch(saveWorld, prefix: new HarmonyMethod(typeof(LateTests), nameof(ForeignPrefix)));
+            Chainloader.PluginInfos["com.example.valheim_raft"] = new BepInEx.PluginInfo();
+
+            // Back to the start screen: its Awake runs the guard's late audit.
+            GameFixture.LeaveWorld();
+            StandInGame.StartScreen();
+
+            var report = string.Join("\n", ModConflictGuard.GetConflictReport());
+            Assert.Contains("ValheimRAFT", report);
+            Assert.Contains("ZNet.SaveWorld", report);
+            Assert.False(StaticBatchingManager.Enabled);
+            Assert.True(ModConflictGuard.IsConfigSuppressed("Async World Saving"));
+            Assert.False(HasOurPatch(saveWorld));
+            Assert.False(ModConflictGuard.CanSafelyPatch(typeof(AsyncSavePatches), Plugin.ModGUID, out _));
+        }
+
+        [Fact]
+        public void Unload_DestroyingThePluginRemovesItsPatchesAndObjects()
+        {
+            Assert.Contains(Harmony.GetAllPatchedMethods(), HasOurPatch);
+            Object.DestroyImmediate(Plugin.Instance.gameObject);
+            Assert.DoesNotContain(Harmony.GetAllPatchedMethods(), m => Harmony.GetPatchInfo(m).Owners.Contains(Plugin.ModGUID));
+            GameFixture.Frames(1);
+            Assert.True(GameObject.Find("_VPO_LargeSceneOptimizers") == null);
+        }
+    }
+
+    public class TestsByName : ITestCaseOrderer
+    {
+        public IEnumerable<TTestCase> OrderTestCases<TTestCase>(IEnumerable<TTestCase> testCases) where TTestCase : ITestCase =>
+            testCases.OrderBy(t => t.TestMethod.Method.Name, System.StringComparer.Ordinal);
+    }
+}
