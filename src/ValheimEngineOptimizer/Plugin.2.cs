@@ -165,6 +165,7 @@ namespace ValheimEngineOptimizer
                 // tolerate their absence on headless hosts.
                 _sceneOptimizers.AddComponent<BaseRendererBatchManager>();
                 _sceneOptimizers.AddComponent<SceneGpuBudgetManager>();
+                _sceneOptimizers.AddComponent<VPO_WATER.Modules.ENGINE.SceneLODOptimizer>();
             }
             // Added unconditionally, so it must work without a graphics device.
             _sceneOptimizers.AddComponent<LargeSceneDiagnosticManager>();

@@ -1,0 +1,85 @@
+using System.Collections.Generic;
+using System.IO;
+using UnityEngine;
+using ValheimEngineOptimizer.Modules;
+using ValheimEngineOptimizer.Modules.Cache;
+using Xunit;
+
+namespace ValheimEngineOptimizer.Tests
+{
+    // J19: once the world's prefabs exist, heavy prefab meshes get LOD1/LOD2 from the disk cache or
+    // from the simplifier, and the prefab a LODGroup with the three levels.
+    [Collection("Game")]
+    public class J19LODGeneratorTests
+    {
+        private readonly GameFixture _game;
+        public J19LODGeneratorTests(GameFixture game) { _game = game; }
+
+        private static LODGroup WaitForLODGroup(GameObject prefab)
+        {
+            for (int i = 0; i < 600 && prefab.GetComponent<LODGroup>() == null; i++) GameFixture.Frames(1);
+            return prefab.GetComponent<LODGroup>();
+        }
+
+        private static int Triangles(Renderer r) => r.GetComponent<MeshFilter>().sharedMesh.triangles.Length / 3;
+
+        private static string CacheFile(string prefab) => AssetCache.GetCacheFilePath(prefab, Plugin.ModVersion, Application.version);
+
+        private static GameObject Prefab(string name, Mesh mesh)
+        {
+            GameObject prefab = EngineLoop.NewPrefab(name);
+            var model = new GameObject("model");
+            model.transform.SetParent(prefab.transform, false);
+            model.AddComponent<MeshFilter>().sharedMesh = mesh;
+            model.AddComponent<MeshRenderer>();
+            return prefab;
+        }
+
+        [Fact]
+        public void WorldPrefabOverVertexThresholdGetsThreeLODLevelsAndACacheFile()
+        {
+            _game.EnterWorld();
+            GameObject pine = ZNetScene.instance.GetPrefab("Pine");
+            Assert.True(pine.GetComponentInChildren<MeshFilter>(true).sharedMesh.vertexCount >= Plugin.LODMinVertexCount.Value);
+            LODGroup group = WaitForLODGroup(pine);
+            Assert.NotNull(group);
+            LOD[] lods = group.GetLODs();
+            Assert.Equal(3, lods.Length);
+            int t0 = Triangles(lods[0].renderers[0]), t1 = Triangles(lods[1].renderers[0]), t2 = Triangles(lods[2].renderers[0]);
+            Assert.InRange(t1, t0 * Plugin.LOD1Quality.Value * 0.8f, t0 * Plugin.LOD1Quality.Value);
+            Assert.InRange(t2, 4, t0 * Plugin.LOD2Quality.Value);
+            Assert.True(t2 < t1);
+            Assert.True(File.Exists(Path.Combine(GameFixture.Root, "BepInEx", "cache", "VPO", $"LOD_v4_Pine_{Plugin.ModVersion}_{Application.version}.bin")));
+            // A light prefab stays as it is.
+            Assert.Null(ZNetScene.instance.GetPrefab("wood_floor").GetComponent<LODGroup>());
+        }
+
+        // A cached file is used as it is, a missing or foreign one is replaced by fresh LODs, and a
+        // mesh below the vertex threshold gets no LOD at all.
+        [Fact]
+        public void CachedLODsAreReusedAndMissingOrForeignFilesRegenerated()
+        {
+            _game.EnterWorld();
+            Mesh heavy = ZNetScene.instance.GetPrefab("Pine").GetComponentInChildren<MeshFilter>(true).sharedMesh;
+            GameObject cached = Prefab("j19_cached", heavy), missing = Prefab("j19_missing", heavy), foreign = Prefab("j19_foreign", heavy);
+            GameObject light = Prefab("j19_light", ZNetScene.instance.GetPrefab("wood_floor").GetComponentInChildren<MeshFilter>(true).sharedMesh);
+            var tiny = new SerializableMesh { Name = "tiny", Vertices = new[] { Vector3.zero, Vector3.up, Vector3.right }, SubMeshTriangles = new[] { new[] { 0, 1, 2 } } };
+            var data = new RendererMeshData { Renderer = cached.GetComponentInChildren<MeshRenderer>(true), RelativePath = "model" };
+            AssetCache.SaveLODsToCache("j19_cached", Plugin.ModVersion, Application.version, new DecimationResult { DecimatedData = new List<DecimatedRendererData> { new DecimatedRendererData { OriginalData = data, LOD1Mesh = tiny, LOD2Mesh = tiny } } });
+            File.WriteAllText(CacheFile("j19_foreign"), "not a cache file");
+            byte[] cachedBytes = File.ReadAllBytes(CacheFile("j19_cached"));
+
+            LODGenerator.ProcessPrefabs(new List<GameObject> { cached, missing, foreign, light });
+
+            Assert.Equal(1, Triangles(WaitForLODGroup(cached).GetLODs()[1].renderers[0]));
+            Assert.Equal(cachedBytes, File.ReadAllBytes(CacheFile("j19_cached")));
+            foreach (GameObject fresh in new[] { missing, foreign })
+            {
+                Assert.InRange(Triangles(WaitForLODGroup(fresh).GetLODs()[1].renderers[0]), 2, heavy.triangles.Length / 3 * Plugin.LOD1Quality.Value);
+                Assert.NotNull(AssetCache.LoadLODsFromCache(fresh.name, Plugin.ModVersion, Application.version, new List<RendererMeshData>()));
+            }
+            Assert.Null(light.GetComponent<LODGroup>());
+            Assert.False(File.Exists(CacheFile("j19_light")));
+        }
+    }
+}
