@@ -1,7 +1,9 @@
 /*
- * GPU instancing of static props and decor (J17). Declared with the members its callers use.
+ * GPU instancing of static props and decor (J17): the materials of prefabs that
+ * OptimizationTierResolver puts in the instancing tier get instancing turned on.
  */
 using System.Collections.Generic;
+using HarmonyLib;
 using UnityEngine;
 
 namespace ValheimEngineOptimizer.Modules
@@ -10,23 +12,46 @@ namespace ValheimEngineOptimizer.Modules
     {
         public static bool Enabled = true;
         private static readonly HashSet<GameObject> _processed = new HashSet<GameObject>();
-
         /// <summary>
-        /// Records the prefabs handed over; turning on instancing for their materials is not
-        /// written yet.
+        /// Materials whose instancing was turned on here (not those that had it already).
         /// </summary>
+        private static readonly HashSet<Material> _enabledMaterials = new HashSet<Material>();
+
         public static void ProcessPrefabs(List<GameObject> prefabs)
         {
             if (!Enabled || prefabs == null) return;
             foreach (GameObject prefab in prefabs)
-                if (prefab != null) _processed.Add(prefab);
+            {
+                if (prefab == null || !_processed.Add(prefab)) continue;
+                if (OptimizationTierResolver.Resolve(prefab) != OptimizationTier.Instancing) continue;
+                foreach (Renderer r in prefab.GetComponentsInChildren<MeshRenderer>(true))
+                    foreach (Material m in r.sharedMaterials)
+                        if (m != null && !m.enableInstancing) { m.enableInstancing = true; _enabledMaterials.Add(m); }
+            }
         }
 
-        public static void ClearCache() { _processed.Clear(); }
+        /// <summary>
+        /// Forgets the processed prefabs and turns instancing off again where it was turned on.
+        /// </summary>
+        public static void ClearCache()
+        {
+            foreach (Material m in _enabledMaterials) if (m != null) m.enableInstancing = false;
+            _enabledMaterials.Clear();
+            _processed.Clear();
+        }
     }
 
     /// <summary>
-    /// Guard key of GPU instancing. It has no Harmony target yet, so it carries no patch attribute.
+    /// Guard key of GPU instancing: hands ZNetScene's prefabs to ProcessPrefabs once they exist.
     /// </summary>
-    public static class GPUInstancingPatches { }
+    [HarmonyPatch]
+    public static class GPUInstancingPatches
+    {
+        [HarmonyPatch(typeof(ZNetScene), "Awake")]
+        [HarmonyPostfix]
+        private static void ProcessScenePrefabs(ZNetScene __instance)
+        {
+            if (GPUInstancingManager.Enabled) GPUInstancingManager.ProcessPrefabs(__instance.m_prefabs);
+        }
+    }
 }

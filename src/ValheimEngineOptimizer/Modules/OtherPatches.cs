@@ -371,7 +371,7 @@ public static class RuntimeConfigDispatcher
                 GPUInstancingManager.ProcessPrefabs(ZNetScene.instance.m_prefabs);
             }
         }
-        else if (key.Contains("Static Batching") || key.Contains("Статическое объединение"))
+        else if (key.Contains("Static Batching") || key.Contains("Статическое объединение") || key.Contains("Batch Settle") || key.Contains("Max Batches") || key.Contains("Base Anchors"))
         {
             StaticBatchingManager.Enabled = Plugin.StaticBatchingEnabled.Value;
             StaticBatchingManager.AutoRun = Plugin.StaticBatchingAutoRun.Value;

@@ -1,0 +1,56 @@
+using System;
+using System.Linq;
+using UnityEngine;
+using ValheimEngineOptimizer.Modules;
+using Xunit;
+
+namespace ValheimEngineOptimizer.Tests
+{
+    // J18: a saved anchor's sector has its settled building pieces combined into one mesh per
+    // material; pieces with behaviour (door, chest, fire...) stay apart; switching off undoes it.
+    [Collection("Game")]
+    public class J18StaticBatchingTests
+    {
+        private readonly GameFixture _game;
+        public J18StaticBatchingTests(GameFixture game) { _game = game; }
+
+        [Fact]
+        public void AnchorSectorPiecesAreCombinedOnceSettledAndUndoneWhenSwitchedOff()
+        {
+            _game.EnterWorld();
+            string saved = Plugin.SavedBatchPoints.Value;
+            float cooldown = Plugin.StaticBatchingSettleCooldown.Value;
+            try
+            {
+                Plugin.StaticBatchingSettleCooldown.Value = 0.5f;
+                Assert.Equal(0.5f, StaticBatchingManager.SettleCooldown);
+                Vector3 p = Player.m_localPlayer.transform.position;
+                Plugin.SavedBatchPoints.Value = FormattableString.Invariant($"{p.x},{p.y},{p.z}");
+                Vector2s zone = ZoneSystem.GetZone(p);
+                GameObject batch = null;
+                for (int i = 0; i < 300 && batch == null; i++)
+                {
+                    GameFixture.Frames(1);
+                    batch = GameObject.Find($"_VPO_StaticBatch_{zone.x}_{zone.y}");
+                }
+                Assert.NotNull(batch);
+                Assert.True(batch.GetComponentsInChildren<MeshFilter>().Sum(f => f.sharedMesh.vertexCount) > 0);
+                var pieces = UnityEngine.Object.FindObjectsByType<WearNTear>(FindObjectsSortMode.None).Where(w => ZoneSystem.GetZone(w.transform.position) == zone).ToList();
+                MeshRenderer Model(string name) => pieces.First(w => w.name.StartsWith(name)).GetComponentInChildren<MeshRenderer>();
+                Assert.False(Model("wood_floor").enabled);
+                Assert.True(Model("wood_door").enabled);
+
+                Plugin.StaticBatchingEnabled.Value = false;
+                GameFixture.Frames(1);
+                Assert.True(GameObject.Find(batch.name) == null);
+                Assert.True(Model("wood_floor").enabled);
+            }
+            finally
+            {
+                Plugin.StaticBatchingEnabled.Value = true;
+                Plugin.SavedBatchPoints.Value = saved;
+                Plugin.StaticBatchingSettleCooldown.Value = cooldown;
+            }
+        }
+    }
+}
