@@ -66,5 +66,32 @@ namespace ValheimEngineOptimizer.Tests
                 if (GameObject.Find("VPOSettingsCanvas") != null) VPOSettingsMenu.ToggleSettingsMenu();
             }
         }
+
+        [Fact]
+        public void SteppersClampToTheSettingsRange()
+        {
+            _game.EnterWorld();
+            VPOSettingsMenu.ToggleSettingsMenu();
+            GameObject canvas = GameObject.Find("VPOSettingsCanvas");
+            try
+            {
+                Transform perFrame = Find(canvas, "Row_Max Batches Per Frame");
+                Click(perFrame, "DownBtn");
+                Assert.Equal(1, Plugin.StaticBatchingMaxPerFrame.Value);
+                for (int i = 0; i < 6; i++) Click(perFrame, "UpBtn");
+                Assert.Equal(5, StaticBatchingManager.MaxPerFrame);
+                Transform cooldown = Find(canvas, "Row_Batch Settle Cooldown (s)");
+                Plugin.StaticBatchingSettleCooldown.Value = 0.55f;
+                VPOSettingsMenu.RefreshAllUIElements();
+                for (int i = 0; i < 2; i++) Click(cooldown, "DownBtn");
+                Assert.Equal(0.5f, StaticBatchingManager.SettleCooldown);
+            }
+            finally
+            {
+                Plugin.StaticBatchingMaxPerFrame.Value = 1;
+                Plugin.StaticBatchingSettleCooldown.Value = 2f;
+                VPOSettingsMenu.ToggleSettingsMenu();
+            }
+        }
     }
 }

@@ -14,6 +14,17 @@ namespace ValheimEngineOptimizer.Tests
         private readonly GameFixture _game;
         public J18StaticBatchingTests(GameFixture game) { _game = game; }
 
+        private static GameObject WaitForBatch(Vector2s zone)
+        {
+            GameObject batch = null;
+            for (int i = 0; i < 300 && batch == null; i++)
+            {
+                GameFixture.Frames(1);
+                batch = GameObject.Find($"_VPO_StaticBatch_{zone.x}_{zone.y}");
+            }
+            return batch;
+        }
+
         [Fact]
         public void AnchorSectorPiecesAreCombinedOnceSettledAndUndoneWhenSwitchedOff()
         {
@@ -27,18 +38,21 @@ namespace ValheimEngineOptimizer.Tests
                 Vector3 p = Player.m_localPlayer.transform.position;
                 Plugin.SavedBatchPoints.Value = FormattableString.Invariant($"{p.x},{p.y},{p.z}");
                 Vector2s zone = ZoneSystem.GetZone(p);
-                GameObject batch = null;
-                for (int i = 0; i < 300 && batch == null; i++)
-                {
-                    GameFixture.Frames(1);
-                    batch = GameObject.Find($"_VPO_StaticBatch_{zone.x}_{zone.y}");
-                }
+                GameObject batch = WaitForBatch(zone);
                 Assert.NotNull(batch);
                 Assert.True(batch.GetComponentsInChildren<MeshFilter>().Sum(f => f.sharedMesh.vertexCount) > 0);
                 var pieces = UnityEngine.Object.FindObjectsByType<WearNTear>(FindObjectsSortMode.None).Where(w => ZoneSystem.GetZone(w.transform.position) == zone).ToList();
                 MeshRenderer Model(string name) => pieces.First(w => w.name.StartsWith(name)).GetComponentInChildren<MeshRenderer>();
                 Assert.False(Model("wood_floor").enabled);
                 Assert.True(Model("wood_door").enabled);
+
+                // Without the anchor the sector is undone; with AutoRun it is batched again.
+                Plugin.SavedBatchPoints.Value = "";
+                GameFixture.Frames(1);
+                Assert.True(GameObject.Find(batch.name) == null);
+                Assert.True(Model("wood_floor").enabled);
+                Plugin.StaticBatchingAutoRun.Value = true;
+                Assert.NotNull(WaitForBatch(zone));
 
                 Plugin.StaticBatchingEnabled.Value = false;
                 GameFixture.Frames(1);
@@ -47,6 +61,7 @@ namespace ValheimEngineOptimizer.Tests
             }
             finally
             {
+                Plugin.StaticBatchingAutoRun.Value = false;
                 Plugin.StaticBatchingEnabled.Value = true;
                 Plugin.SavedBatchPoints.Value = saved;
                 Plugin.StaticBatchingSettleCooldown.Value = cooldown;
