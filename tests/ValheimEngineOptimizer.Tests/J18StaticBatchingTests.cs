@@ -7,7 +7,8 @@ using Xunit;
 namespace ValheimEngineOptimizer.Tests
 {
     // J18: a saved anchor's sector has its settled building pieces combined into one mesh per
-    // material; pieces with behaviour (door, chest, fire...) stay apart; switching off undoes it.
+    // material; pieces with behaviour (door, chest, fire...) stay apart; a placed piece undoes the
+    // sector until it settles; without anchor or AutoRun, or switched off, it is undone.
     [Collection("Game")]
     public class J18StaticBatchingTests
     {
@@ -31,6 +32,7 @@ namespace ValheimEngineOptimizer.Tests
             _game.EnterWorld();
             string saved = Plugin.SavedBatchPoints.Value;
             float cooldown = Plugin.StaticBatchingSettleCooldown.Value;
+            GameObject placed = null;
             try
             {
                 Plugin.StaticBatchingSettleCooldown.Value = 0.5f;
@@ -45,6 +47,13 @@ namespace ValheimEngineOptimizer.Tests
                 MeshRenderer Model(string name) => pieces.First(w => w.name.StartsWith(name)).GetComponentInChildren<MeshRenderer>();
                 Assert.False(Model("wood_floor").enabled);
                 Assert.True(Model("wood_door").enabled);
+
+                // A piece placed in the sector undoes it until the sector has settled again.
+                placed = Player.m_localPlayer.PlacePiece(ZNetScene.instance.GetPrefab("wood_floor"), StandInGame.Ground(p + new Vector3(-10f, 0f, 10f)), Quaternion.identity);
+                GameFixture.Frames(10);
+                Assert.True(GameObject.Find(batch.name) == null);
+                batch = WaitForBatch(zone);
+                Assert.False(placed.GetComponentInChildren<MeshRenderer>().enabled);
 
                 // Without the anchor the sector is undone; with AutoRun it is batched again.
                 Plugin.SavedBatchPoints.Value = "";
@@ -61,6 +70,7 @@ namespace ValheimEngineOptimizer.Tests
             }
             finally
             {
+                if (placed != null) Player.m_localPlayer.RemovePiece(placed.GetComponent<Piece>());
                 Plugin.StaticBatchingAutoRun.Value = false;
                 Plugin.StaticBatchingEnabled.Value = true;
                 Plugin.SavedBatchPoints.Value = saved;
