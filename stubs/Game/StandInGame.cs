@@ -88,7 +88,7 @@ public static class StandInGame
     }
 
     // The world: session, terrain and prefabs, then the game, camera and menu, a base with its fire,
-    // torches and portal, tamed wolves and a wild boar, the local player, and what plays the game.
+    // torches and portal, tamed wolves, a wild boar near and one far off, the local player, and what plays the game.
     static void BuildWorld()
     {
         Random.InitState(Seed);
@@ -120,6 +120,7 @@ public static class StandInGame
 
         for (int i = 0; i < 2; i++) Place("Wolf", center + new Vector3(i * 2f - 1f, 0f, 1f), 0f).GetComponent<Character>().SetTamed(true);
         Place("Boar", center + new Vector3(9f, 0f, -4f), 0f);
+        Place("Boar", spawn + new Vector3(-70f, 0f, -60f), 0f);
         game.SpawnPlayer(spawn);
         Game.m_hasStartedOnce = true;
     }
