@@ -24,7 +24,9 @@ namespace ValheimEngineOptimizer.Tests
             var go = new GameObject("probe");
             go.transform.position = pos;
             go.AddComponent<ZNetView>();
-            return go.AddComponent<StepProbe>();
+            var probe = go.AddComponent<StepProbe>();
+            probe.m_faction = Character.Faction.AnimalsVeg; // nobody fights it
+            return probe;
         }
 
         // Runs one second (50 fixed steps) with probes at the given distances from the player.
