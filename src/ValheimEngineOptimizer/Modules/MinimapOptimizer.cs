@@ -1,11 +1,26 @@
 /*
- * Minimap pin optimizer (J32): lower update rate of dynamic map pins. Declared with the members
- * its callers use; it has no Harmony target yet, so it carries no patch attribute.
+ * Minimap pin optimizer (J32): the dynamic map pins are updated every UpdateInterval seconds
+ * instead of every frame, with the time that passed since their last update.
  */
+using HarmonyLib;
+
 namespace ValheimEngineOptimizer.Modules
 {
+    [HarmonyPatch(typeof(Minimap), "UpdateDynamicPins")]
     public static class MinimapOptimizer
     {
         public static bool Enabled = true;
+        public const float UpdateInterval = 0.25f;
+        private static float _pending;
+
+        [HarmonyPrefix]
+        private static bool Prefix(ref float dt)
+        {
+            _pending += dt;
+            if (Enabled && _pending < UpdateInterval) return false;
+            dt = _pending;
+            _pending = 0f;
+            return true;
+        }
     }
 }
