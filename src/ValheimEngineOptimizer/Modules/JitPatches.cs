@@ -1,11 +1,46 @@
 /*
- * JIT warm-up (J11): pre-compiles combat and GUI methods at start. Declared with the members its
- * callers use; it has no Harmony target yet, so it carries no patch attribute.
+ * JIT warm-up (J11): when the start screen first wakes, the methods of the game's combat and GUI
+ * classes are compiled ahead (RuntimeHelpers.PrepareMethod) on a background task, once.
  */
+using System;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Threading.Tasks;
+using HarmonyLib;
+
 namespace ValheimEngineOptimizer.Modules
 {
+    [HarmonyPatch(typeof(FejdStartup), "Awake")]
     public static class JitPatches
     {
         public static bool Enabled = true;
+        /// <summary>
+        /// The warm-up, giving the number of methods compiled; null until it starts.
+        /// </summary>
+        public static Task<int> WarmUp { get; private set; }
+
+        private static readonly Type[] CriticalTypes =
+        {
+            typeof(Character), typeof(Humanoid), typeof(Player), typeof(BaseAI), typeof(MonsterAI),
+            typeof(Projectile), typeof(EffectList), typeof(Minimap), typeof(Menu)
+        };
+
+        [HarmonyPostfix]
+        private static void Postfix()
+        {
+            if (!Enabled || WarmUp != null) return;
+            WarmUp = Task.Run(() =>
+            {
+                int count = 0;
+                foreach (Type type in CriticalTypes)
+                    foreach (MethodInfo method in type.GetMethods(BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
+                    {
+                        if (method.IsAbstract || method.ContainsGenericParameters) continue;
+                        try { RuntimeHelpers.PrepareMethod(method.MethodHandle); count++; }
+                        catch (Exception) { }
+                    }
+                return count;
+            });
+        }
     }
 }
