@@ -73,38 +73,6 @@ namespace UnityEngine
         }
         internal static void EvaluateAll() { foreach (var g in s_all.ToArray()) g.Evaluate(); }
     }
-
-    public static class StaticBatchingUtility
-    {
-        public static void Combine(GameObject staticBatchRoot) { Combine(Array.ConvertAll(staticBatchRoot.GetComponentsInChildren<Transform>(), t => t.gameObject), staticBatchRoot); }
-        // Meshes of the given objects are merged (in world space) into one mesh per batch; each renderer keeps its world bounds.
-        public static void Combine(GameObject[] gos, GameObject staticBatchRoot)
-        {
-            var parts = new List<CombineInstance>();
-            var filters = new List<MeshFilter>();
-            foreach (GameObject go in gos)
-            {
-                if (go == null || !go.activeInHierarchy) continue;
-                var f = go.GetComponent<MeshFilter>();
-                var r = go.GetComponent<MeshRenderer>();
-                if (f == null || r == null || !r.enabled || r.isPartOfStaticBatch || f.sharedMesh == null || !f.sharedMesh.isReadable) continue;
-                Matrix4x4 m = go.transform.localToWorldMatrix;
-                for (int s = 0; s < f.sharedMesh.subMeshCount; s++) parts.Add(new CombineInstance { mesh = f.sharedMesh, subMeshIndex = s, transform = m });
-                filters.Add(f);
-            }
-            if (filters.Count == 0) return;
-            var combined = new Mesh { name = "Combined Mesh (root: " + (staticBatchRoot != null ? staticBatchRoot.name : "scene") + ")" };
-            combined.CombineMeshes(parts.ToArray(), false, true);
-            foreach (MeshFilter f in filters)
-            {
-                var r = f.GetComponent<MeshRenderer>();
-                r.m_batchBounds = r.bounds;
-                r.isPartOfStaticBatch = true;
-                f.sharedMesh = combined;
-                f.gameObject.isStatic = true;
-            }
-        }
-    }
 }
 
 namespace UnityEngine.AI
