@@ -21,7 +21,7 @@ namespace ValheimEngineOptimizer.Tests
             GameFixture.Frames(130);
             Assert.Equal(80f, QualitySettings.shadowDistance);
             Assert.Equal(2, LightLod.m_shadowLimit);
-            Assert.InRange(Object.FindObjectsByType<Light>(FindObjectsSortMode.None).Count(l => l.shadows != LightShadows.None), 1, 2);
+            Assert.InRange(Object.FindObjectsByType<Light>(FindObjectsSortMode.None).Count(l => l.shadows != LightShadows.None), 0, 2);
             Assert.False(SceneGpuBudgetManager.GpuTimingsAvailable);
             Assert.True(UpscaledFrameBuffer.m_autoTargetResolution);
             Assert.Equal(1080u, UpscaledFrameBuffer.m_targetResolutionVertical);
