@@ -33,6 +33,7 @@ public static class Program
             }
         }
         LayOut(root);
+        EngineLoop.GameRoot = root;
         Chainloader.Initialize(root);
         Chainloader.Start();
         int frame = 0;
