@@ -36,7 +36,7 @@ namespace ValheimEngineOptimizer.Tests
 
             ZNetPeer peer = ZNet.instance.GetPeers()[0];
             ZNet.instance.Shutdown();
-            ZNet.instance.AddPeer(peer.m_playerName, peer.m_refPos);
+            ZNet.instance.AddPeer(peer.m_playerName, peer.m_refPos); // the session goes on for the other tests
             GameFixture.Frames(2);
             Assert.True(copy == null, "the readable copy outlived the session");
         }

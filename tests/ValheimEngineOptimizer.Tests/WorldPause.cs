@@ -3,9 +3,8 @@ using UnityEngine;
 
 namespace ValheimEngineOptimizer.Tests
 {
-    // Stops the world's script (the player's rounds, trips through the portal, raids, building) once
-    // the player is back at the base, so a test sees the base loaded and the player still.
-    // Callers set the returned world's enabled back to true when done.
+    // Stops the world's script (rounds, portal trips, raids, building) once the player is home, so
+    // the base is loaded and the player still; callers enable the world again when done.
     internal static class WorldPause
     {
         public static StandInWorld AtBase()
