@@ -9,14 +9,17 @@ namespace UnityEngine
     {
         internal Material[] m_materials = new Material[0];
         internal MaterialPropertyBlock[] m_blocks = new MaterialPropertyBlock[1];
+        internal Bounds? m_batchBounds;
         public bool enabled { get; set; } = true;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
+        public bool isPartOfStaticBatch { get; internal set; }
 
         internal virtual Mesh SourceMesh => GetComponent<MeshFilter>()?.sharedMesh;
         public Bounds bounds
         {
             get
             {
+                if (m_batchBounds.HasValue) return m_batchBounds.Value;
                 Mesh m = SourceMesh;
                 return m == null ? new Bounds(transform.position, Vector3.zero) : TransformBounds(transform.localToWorldMatrix, m.bounds);
             }

@@ -17,6 +17,10 @@ namespace ValheimEngineOptimizer.Tests
         public void HitEffectsAreTakenFromThePoolAndReturnedToIt()
         {
             _game.EnterWorld();
+            // As at a world start (a session shutdown clears the pool): the scene sets the pool up,
+            // the local player's spawn prewarms it.
+            ObjectPoolManager.Initialize();
+            Player.m_localPlayer.OnSpawned();
             var hits = new EffectList { m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = ZNetScene.instance.GetPrefab("vfx_BloodHit") } } };
             Vector3 at = StandInGame.Ground(new Vector3(30f, 0f, 30f));
             Transform pool = GameObject.Find("_VPO_ProjectilePool").transform;

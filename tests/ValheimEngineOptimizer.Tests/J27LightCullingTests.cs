@@ -27,6 +27,8 @@ namespace ValheimEngineOptimizer.Tests
         public void OffScreenAndDistantLightsAreSwitchedOffUntilTheyReturn()
         {
             _game.EnterWorld();
+            // A (re)spawn of the local player makes the manager if a session shutdown removed it.
+            Player.m_localPlayer.OnSpawned();
             VPOLightCullingManager manager = VPOLightCullingManager.Instance;
             Assert.NotNull(manager);
             var go = new GameObject("test light");

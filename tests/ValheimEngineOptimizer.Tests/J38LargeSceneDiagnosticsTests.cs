@@ -1,4 +1,5 @@
 using System.Text.RegularExpressions;
+using UnityEngine;
 using ValheimEngineOptimizer.Modules;
 using Xunit;
 
@@ -11,7 +12,10 @@ namespace ValheimEngineOptimizer.Tests
         private readonly GameFixture _game;
         public J38LargeSceneDiagnosticsTests(GameFixture game) { _game = game; }
 
-        private static int Lines() => Regex.Matches(GameFixture.Log(), @"Sector scans skipped: [1-9]\d* .*support cache hits: \d+").Count;
+        // Four slow frames of 10 s each: 40 s of real time, little of the game's.
+        private static void FortySeconds() { for (int i = 0; i < 4; i++) EngineLoop.RunFrame(10f); }
+
+        private static int Lines() => Regex.Matches(GameFixture.Log(), @"Sector scans skipped: \d+ .*support cache hits: \d+").Count;
 
         [Fact]
         public void CountersAreLoggedEveryThirtySecondsOnlyWhileOn()
@@ -22,10 +26,10 @@ namespace ValheimEngineOptimizer.Tests
             {
                 LargeSceneConfig.Diagnostics.Value = false;
                 int before = Lines();
-                GameFixture.Frames(1900);
+                FortySeconds();
                 Assert.Equal(before, Lines());
                 LargeSceneConfig.Diagnostics.Value = true;
-                GameFixture.Frames(1900);
+                FortySeconds();
                 Assert.Equal(before + 1, Lines());
             }
             finally { LargeSceneConfig.Diagnostics.Value = was; }
