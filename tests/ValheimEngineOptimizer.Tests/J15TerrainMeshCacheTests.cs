@@ -1,0 +1,54 @@
+using HarmonyLib;
+using UnityEngine;
+using Xunit;
+
+namespace ValheimEngineOptimizer.Tests
+{
+    // J15: a revisited, unedited terrain tile takes its mesh from the cache instead of being built
+    // again; a poked (edited) one is built again.
+    [Collection("Game")]
+    public class J15TerrainMeshCacheTests
+    {
+        private static int s_builds;
+        private static void CountBuild() => s_builds++;
+
+        public J15TerrainMeshCacheTests(GameFixture game) { game.EnterWorld(); }
+
+        private static Heightmap Tile(Vector3 pos)
+        {
+            var go = new GameObject("J15 tile");
+            go.transform.position = pos;
+            Heightmap hm = go.AddComponent<Heightmap>();
+            hm.Regenerate();
+            return hm;
+        }
+
+        [Fact]
+        public void RevisitedTileReusesItsMeshAndPokedTileRebuilds()
+        {
+            var harmony = new Harmony("tests.j15");
+            harmony.Patch(AccessTools.Method(typeof(Heightmap), "Generate"), prefix: new HarmonyMethod(typeof(J15TerrainMeshCacheTests), nameof(CountBuild)));
+            Heightmap first = null, again = null;
+            try
+            {
+                var pos = new Vector3(64f * 50, 0f, 64f * 52);
+                first = Tile(pos);
+                Vector3[] built = first.GetComponent<MeshFilter>().sharedMesh.vertices;
+                Object.DestroyImmediate(first.gameObject);
+                int builds = s_builds;
+
+                again = Tile(pos);
+                Assert.Equal(builds, s_builds);
+                Assert.Equal(built, again.GetComponent<MeshFilter>().sharedMesh.vertices);
+
+                again.Poke(0, false);
+                Assert.Equal(builds + 1, s_builds);
+            }
+            finally
+            {
+                harmony.UnpatchAll("tests.j15");
+                if (again != null) Object.DestroyImmediate(again.gameObject);
+            }
+        }
+    }
+}
