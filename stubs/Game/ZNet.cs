@@ -57,6 +57,7 @@ public class ZNet : MonoBehaviour
         {
             m_saveTimer = 0f;
             SaveWorld(false);
+            GC.Collect(); // frees the save's buffers
         }
     }
 
