@@ -395,7 +395,7 @@ public static class RuntimeConfigDispatcher
             VanillaCameraCachePatches.Enabled = Plugin.VanillaCameraCacheEnabled.Value;
             if (!VanillaCameraCachePatches.Enabled) VPOCameraCache.Invalidate();
         }
-        else if (key.Contains("Mipmap") || key.Contains("Texture") || key.Contains("текстур"))
+        else if (key.Contains("Mipmap") || key.Contains("Texture") || key.Contains("текстур") || key.Contains("Downscale"))
         {
             TextureOptimizer.MipmapStreamingEnabled = Plugin.MipmapStreamingEnabled.Value;
             TextureOptimizer.MipmapStreamingBudgetMB = Plugin.MipmapStreamingBudgetMB.Value;
