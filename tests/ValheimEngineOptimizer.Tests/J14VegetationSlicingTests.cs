@@ -31,6 +31,10 @@ namespace ValheimEngineOptimizer.Tests
                 int frames = 0;
                 while (Spawned(sliced) == 0 && frames < 30) { GameFixture.Frames(1); frames++; }
                 Assert.True(Spawned(sliced) > 0, "sliced vegetation never placed");
+                // Pregeneration (Ghost mode) keeps no zone objects to place into later: it runs at once.
+                var ghost = new Vector2s(41, 40);
+                ZoneSystem.instance.SpawnZone(ghost, ZoneSystem.SpawnMode.Ghost, out GameObject _);
+                Assert.True(Spawned(ghost) > 0, "ghost placement deferred");
 
                 Plugin.VegetationSpawnOptimized.Value = false;
                 var direct = new Vector2s(40, 41);
