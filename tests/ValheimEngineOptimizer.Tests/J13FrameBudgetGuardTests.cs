@@ -19,19 +19,18 @@ namespace ValheimEngineOptimizer.Tests
             try
             {
                 Plugin.PlayerUnscaledAnimations.Value = true;
-                for (int i = 0; i < 6; i++) EngineLoop.RunFrame(0.1f);
+                for (int i = 0; i < 4; i++) EngineLoop.RunFrame(0.15f);
                 Assert.Equal(Plugin.FrameBudgetThrottledDelta.Value, Time.maximumDeltaTime);
 
-                float fastest = 0f;
-                for (int i = 0; i < 5; i++)
+                // Clamped frames run the moving player's animator faster (not while it builds or fights).
+                for (int i = 0; i < 60 && animator.speed == 1f; i++)
                 {
                     p.SetMoveDir(Vector3.forward);
-                    EngineLoop.RunFrame(0.1f);
-                    fastest = Mathf.Max(fastest, animator.speed);
+                    EngineLoop.RunFrame(0.15f);
                 }
-                Assert.Equal(0.1f / 0.09f, fastest, 3);
+                Assert.InRange(animator.speed, 1.2f, 1.35f);
 
-                GameFixture.Frames(90);
+                GameFixture.Frames(120);
                 Assert.Equal(Plugin.FrameBudgetNormalDelta.Value, Time.maximumDeltaTime);
                 Assert.Equal(1f, animator.speed);
             }

@@ -22,11 +22,12 @@ namespace ValheimEngineOptimizer.Tests
         public void SlicingDefersAZonesVegetationToLaterFrames()
         {
             bool was = Plugin.VegetationSpawnOptimized.Value;
+            GameObject slicedRoot = null, directRoot = null;
             try
             {
                 Plugin.VegetationSpawnOptimized.Value = true;
                 var sliced = new Vector2s(40, 40);
-                ZoneSystem.instance.SpawnZone(sliced, ZoneSystem.SpawnMode.Full, out GameObject _);
+                ZoneSystem.instance.SpawnZone(sliced, ZoneSystem.SpawnMode.Full, out slicedRoot);
                 Assert.Equal(0, Spawned(sliced));
                 int frames = 0;
                 while (Spawned(sliced) == 0 && frames < 30) { GameFixture.Frames(1); frames++; }
@@ -38,10 +39,15 @@ namespace ValheimEngineOptimizer.Tests
 
                 Plugin.VegetationSpawnOptimized.Value = false;
                 var direct = new Vector2s(40, 41);
-                ZoneSystem.instance.SpawnZone(direct, ZoneSystem.SpawnMode.Full, out GameObject _);
+                ZoneSystem.instance.SpawnZone(direct, ZoneSystem.SpawnMode.Full, out directRoot);
                 Assert.True(Spawned(direct) > 0, "vanilla placement deferred");
             }
-            finally { Plugin.VegetationSpawnOptimized.Value = was; }
+            finally
+            {
+                Plugin.VegetationSpawnOptimized.Value = was;
+                Object.Destroy(slicedRoot);
+                Object.Destroy(directRoot);
+            }
         }
     }
 }
