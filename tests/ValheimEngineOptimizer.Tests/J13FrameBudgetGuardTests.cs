@@ -16,25 +16,29 @@ namespace ValheimEngineOptimizer.Tests
         {
             Player p = Player.m_localPlayer;
             Animator animator = p.GetComponentInChildren<Animator>();
+            StandInWorld world = WorldPause.AtBase();
+            GameFixture.Frames(70); // a piece just placed keeps the player busy for a second
             try
             {
                 Plugin.PlayerUnscaledAnimations.Value = true;
                 for (int i = 0; i < 4; i++) EngineLoop.RunFrame(0.15f);
                 Assert.Equal(Plugin.FrameBudgetThrottledDelta.Value, Time.maximumDeltaTime);
 
-                // Clamped frames run the moving player's animator faster (not while it builds or fights).
-                for (int i = 0; i < 60 && animator.speed == 1f; i++)
-                {
-                    p.SetMoveDir(Vector3.forward);
-                    EngineLoop.RunFrame(0.15f);
-                }
-                Assert.InRange(animator.speed, 1.2f, 1.35f);
+                // Clamped frames run the moving player's animator faster.
+                p.SetMoveDir(Vector3.forward);
+                EngineLoop.RunFrame(0.15f);
+                Assert.Equal(1.35f, animator.speed);
+                p.SetMoveDir(Vector3.zero);
 
                 GameFixture.Frames(120);
                 Assert.Equal(Plugin.FrameBudgetNormalDelta.Value, Time.maximumDeltaTime);
                 Assert.Equal(1f, animator.speed);
             }
-            finally { Plugin.PlayerUnscaledAnimations.Value = false; }
+            finally
+            {
+                Plugin.PlayerUnscaledAnimations.Value = false;
+                world.enabled = true;
+            }
         }
     }
 }
