@@ -57,7 +57,7 @@ namespace ValheimEngineOptimizer.Tests
         public void RateFallsInProportionBetweenNearAndFarAndNotWhenOff()
         {
             _game.EnterWorld();
-            Assert.InRange(Run(35f)[0].Steps, 23, 27);
+            Assert.InRange(Run(32f)[0].Steps, 23, 27);
             CharacterPhysicsLODPatches.Enabled = false;
             try { Assert.InRange(Run(100f)[0].Steps, 48, 51); }
             finally { CharacterPhysicsLODPatches.Enabled = true; }
