@@ -215,7 +215,6 @@ public class Tameable : MonoBehaviour
         if (left <= 0f) Tame();
     }
 
-    public float GetTameness() => m_nview.IsValid() ? 1f - Mathf.Clamp01(m_nview.GetZDO().GetFloat("TameTimeLeft", m_tamingTime) / m_tamingTime) : 0f;
 
     public void Tame()
     {

@@ -130,9 +130,7 @@ public class Character : MonoBehaviour
     }
 
     public bool IsTamed() => m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetBool("tamed");
-    public float GetMaxHealth() => m_health;
     public float GetHealth() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat("health", m_health) : m_health;
-    public void Heal(float hp) { if (m_nview.IsOwner() && !IsDead()) m_nview.GetZDO().Set("health", Mathf.Min(GetHealth() + hp, m_health)); }
     public bool IsDead() => GetHealth() <= 0f;
     public virtual bool InAttack() => false;
     public bool IsStaggering() => m_staggerTimer > 0f;

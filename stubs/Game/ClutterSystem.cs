@@ -32,12 +32,6 @@ public class ClutterSystem : MonoBehaviour
         if (instance == this) instance = null;
     }
 
-    public int GetInstanceCount()
-    {
-        int n = 0;
-        foreach (List<Vector3> p in m_patches.Values) n += p.Count;
-        return n;
-    }
 
     void Update()
     {

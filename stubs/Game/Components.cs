@@ -20,7 +20,6 @@ public class Door : MonoBehaviour
     ZNetView m_nview;
     void Awake() => m_nview = GetComponent<ZNetView>();
     public bool IsOpen() => m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetInt("state") != 0;
-    public void Interact() { if (m_nview != null && m_nview.IsOwner()) m_nview.GetZDO().Set("state", IsOpen() ? 0 : 1); }
 }
 
 // A portal sends the player to the point stored in its ZDO (where its twin stands).

@@ -20,7 +20,6 @@ public class EffectList
 
     public EffectData[] m_effectPrefabs = new EffectData[0];
 
-    public bool HasEffects() => m_effectPrefabs.Length > 0;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f)
@@ -177,7 +176,6 @@ public class MaterialFader : MonoBehaviour
         }
     }
 
-    public bool IsFading() => m_fadeTimer >= 0f;
 
     public void StartFade()
     {

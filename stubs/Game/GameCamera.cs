@@ -21,9 +21,7 @@ public class GameCamera : MonoBehaviour
 
     void OnDestroy() { if (instance == this) instance = null; }
 
-    public Camera GetCamera() => m_camera;
     public void Rotate(float yaw, float pitch) { m_yaw += yaw; m_pitch = Mathf.Clamp(m_pitch + pitch, -60f, 80f); }
-    public void Zoom(float delta) => m_distance = Mathf.Clamp(m_distance + delta, 1.5f, 12f);
 
     void LateUpdate()
     {

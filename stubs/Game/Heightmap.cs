@@ -276,20 +276,4 @@ public class TerrainComp : MonoBehaviour
 
     public float GetDelta(int index) => m_levelDelta != null && index < m_levelDelta.Length ? m_levelDelta[index] : 0f;
 
-    public void RaiseTerrain(Vector3 worldPos, float radius, float delta)
-    {
-        Heightmap hm = GetComponent<Heightmap>();
-        if (hm == null) return;
-        int w1 = hm.m_width + 1;
-        if (m_levelDelta == null) m_levelDelta = new float[w1 * w1];
-        float half = hm.m_width * hm.m_scale * 0.5f;
-        for (int z = 0; z < w1; z++)
-            for (int x = 0; x < w1; x++)
-            {
-                Vector3 v = transform.position + new Vector3(x * hm.m_scale - half, 0f, z * hm.m_scale - half);
-                float d = Utils.DistanceXZ(v, worldPos);
-                if (d < radius) m_levelDelta[z * w1 + x] += delta * (1f - d / radius);
-            }
-        hm.Poke(1, true);
-    }
 }

@@ -102,7 +102,6 @@ public class Player : Humanoid
     }
 
     public void Dodge(Vector3 dir) { if (m_dodgeTimer < 0f && CanMove()) { m_dodgeTimer = 0f; m_moveDir = dir; } }
-    public void SetDrawingBow(bool drawing) => m_drawingBow = drawing;
 
     public override bool IsPlayer() => true;
     public bool IsTeleporting() => m_teleporting;

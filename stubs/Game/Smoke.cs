@@ -107,5 +107,4 @@ public class Fireplace : MonoBehaviour
 
     public float GetFuel() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat("fuel", m_startFuel) : 0f;
     public bool IsBurning() => m_infiniteFuel || GetFuel() > 0f;
-    public void AddFuel(float fuel) { if (m_nview.IsOwner()) m_nview.GetZDO().Set("fuel", Mathf.Min(m_maxFuel, GetFuel() + fuel)); }
 }

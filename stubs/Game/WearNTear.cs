@@ -22,7 +22,6 @@ public class Piece : MonoBehaviour
     void OnDestroy() => s_allPieces.Remove(this);
 
     public void SetCreator(long uid) { if (m_nview != null && m_nview.IsOwner()) m_nview.GetZDO().Set("creator", uid); }
-    public long GetCreator() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetLong("creator") : 0L;
 }
 
 public class WearNTear : MonoBehaviour
@@ -167,7 +166,6 @@ public class WearNTear : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public float GetSupport() => m_nview != null && m_nview.IsValid() ? m_support : GetMaxSupport();
 
-    public float GetSupportColorValue() => Mathf.Clamp01((m_support - GetMinSupport()) / (GetMaxSupport() - GetMinSupport()));
 
     public float GetMaxSupport()
     {

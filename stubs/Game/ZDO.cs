@@ -47,7 +47,6 @@ public class ZDO
     public bool IsValid() => m_valid;
     public void Invalidate() => m_valid = false;
     public long GetOwner() => m_owner;
-    public bool HasOwner() => m_owner != 0L;
     public bool IsOwner() => m_owner != 0L && ZDOMan.instance != null && m_owner == ZDOMan.instance.m_sessionID;
     public void SetOwner(long uid) { if (m_owner != uid) { m_owner = uid; DataRevision++; } }
     public int GetPrefab() => m_prefab;

@@ -61,8 +61,6 @@ public class ZNet : MonoBehaviour
         }
     }
 
-    public bool IsServer() => m_isServer;
-    public bool IsDedicated() => m_dedicated;
     public long GetUID() => m_zdoMan.m_sessionID;
     public List<ZNetPeer> GetPeers() => m_peers;
 

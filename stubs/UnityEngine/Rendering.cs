@@ -86,11 +86,6 @@ namespace UnityEngine
 
     public class MeshRenderer : Renderer { }
 
-    public class SkinnedMeshRenderer : Renderer
-    {
-        public Mesh sharedMesh { get; set; }
-        internal override Mesh SourceMesh => sharedMesh;
-    }
 
     public sealed class MeshFilter : Component
     {
@@ -334,19 +329,10 @@ namespace UnityEngine
             get { return (float[])m_layerCull.Clone(); }
             set { if (value == null || value.Length != 32) throw new UnityException("Array needs to contain exactly 32 floats for layerCullDistances."); m_layerCull = (float[])value.Clone(); }
         }
-        public int pixelWidth => Screen.width;
-        public int pixelHeight => Screen.height;
         public float aspect { get; set; } = 16f / 9f;
         public Matrix4x4 projectionMatrix => Matrix4x4.Perspective(fieldOfView, aspect, nearClipPlane, farClipPlane);
         public Matrix4x4 worldToCameraMatrix => Matrix4x4.Scale(new Vector3(1f, 1f, -1f)) * Matrix4x4.TRS(transform.position, transform.rotation, Vector3.one).inverse;
 
-        public Vector3 WorldToViewportPoint(Vector3 p)
-        {
-            Vector3 cam = worldToCameraMatrix.MultiplyPoint3x4(p);
-            Vector4 clip = projectionMatrix * new Vector4(cam.x, cam.y, cam.z, 1f);
-            float w = clip.w == 0f ? 1e-6f : clip.w;
-            return new Vector3((clip.x / w + 1f) * 0.5f, (clip.y / w + 1f) * 0.5f, -cam.z);
-        }
     }
 
     public class UnityException : Exception { public UnityException(string message) : base(message) { } }

@@ -35,19 +35,5 @@ namespace ValheimEngineOptimizer.Tests
             }
             finally { Plugin.GPUInstancingEnabled.Value = true; }
         }
-
-        [Fact]
-        public void ResolverTiersFollowPieceBehaviourAndExcludedNames()
-        {
-            _game.EnterWorld();
-            try
-            {
-                Assert.Equal(OptimizationTier.StaticBatching, OptimizationTierResolver.Resolve(ZNetScene.instance.GetPrefab("wood_wall")));
-                Assert.Equal(OptimizationTier.Excluded, OptimizationTierResolver.Resolve(ZNetScene.instance.GetPrefab("wood_door")));
-                OptimizationTierResolver.Initialize("wood_wall, rock1");
-                Assert.Equal(OptimizationTier.Excluded, OptimizationTierResolver.Resolve(ZNetScene.instance.GetPrefab("rock1")));
-            }
-            finally { OptimizationTierResolver.Initialize(""); }
-        }
     }
 }

@@ -17,7 +17,9 @@ namespace ValheimEngineOptimizer.Tests
 
         private static LODGroup WaitForLODGroup(GameObject prefab)
         {
-            for (int i = 0; i < 600 && prefab.GetComponent<LODGroup>() == null; i++) GameFixture.Frames(1);
+            // The simplifier runs on a worker thread: wait for it in real time, not in frames.
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            while (clock.Elapsed.TotalSeconds < 30 && prefab.GetComponent<LODGroup>() == null) { GameFixture.Frames(1); System.Threading.Thread.Sleep(1); }
             return prefab.GetComponent<LODGroup>();
         }
 

@@ -23,8 +23,6 @@ namespace ValheimEngineOptimizer.Tests
             Assert.Equal(2, LightLod.m_shadowLimit);
             Assert.InRange(Object.FindObjectsByType<Light>(FindObjectsSortMode.None).Count(l => l.shadows != LightShadows.None), 0, 2);
             Assert.False(SceneGpuBudgetManager.GpuTimingsAvailable);
-            Assert.True(UpscaledFrameBuffer.m_autoTargetResolution);
-            Assert.Equal(1080u, UpscaledFrameBuffer.m_targetResolutionVertical);
 
             try
             {

@@ -2,37 +2,29 @@
  * Decides which OptimizationTier a prefab gets (instancing, static batching or excluded), with
  * BatchingBlacklist as its list of non-batchable prefabs.
  */
-using System;
-using System.Collections.Generic;
 using UnityEngine;
 
 namespace ValheimEngineOptimizer.Modules
 {
     public static class OptimizationTierResolver
     {
-        private static readonly HashSet<string> _excludedNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-
         /// <summary>
         /// Starts a fresh resolution: the blacklist is rebuilt from the current prefabs on its next
-        /// query. The argument names extra excluded prefabs (comma-separated); "" means none.
+        /// query.
         /// </summary>
         public static void Initialize(string excludedPrefabs)
         {
             BatchingBlacklist.Clear();
-            _excludedNames.Clear();
-            foreach (string name in (excludedPrefabs ?? "").Split(','))
-                if (name.Trim().Length > 0) _excludedNames.Add(name.Trim());
         }
 
         /// <summary>
         /// Nothing to draw: None. A stationary building piece with no behaviour of its own (no door,
-        /// fire, chest...): StaticBatching. Any other piece, a named or blacklisted prefab: Excluded.
+        /// fire, chest...): StaticBatching. Any other piece, a blacklisted prefab: Excluded.
         /// Other drawn props and decor: Instancing.
         /// </summary>
         public static OptimizationTier Resolve(GameObject go)
         {
             if (go == null || go.GetComponentInChildren<MeshRenderer>(true) == null) return OptimizationTier.None;
-            if (_excludedNames.Contains(go.name.Replace("(Clone)", "").Trim())) return OptimizationTier.Excluded;
             WearNTear piece = go.GetComponent<WearNTear>();
             if (piece != null)
             {
