@@ -48,6 +48,25 @@ namespace ValheimEngineOptimizer.Tests
             Assert.False(ModConflictGuard.CanSafelyPatch(typeof(AsyncSavePatches), Plugin.ModGUID, out _));
         }
 
+        // J5 on the start screen (the guard test above has brought it back): the cloned main-menu
+        // button and the hotkey open the overlay, the hotkey closes it again.
+        [Fact]
+        public void Menu_StartScreenButtonAndHotkeyOpenTheOverlay()
+        {
+            if (FejdStartup.instance == null) { GameFixture.LeaveWorld(); StandInGame.StartScreen(); }
+            GameObject.Find("Button_VPOSettings").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+            GameFixture.Frames(1);
+            Assert.NotNull(GameObject.Find("VPOSettingsCanvas"));
+            EngineLoop.PressKey(KeyCode.F8);
+            GameFixture.Frames(1);
+            Assert.True(GameObject.Find("VPOSettingsCanvas") == null);
+            EngineLoop.PressKey(KeyCode.F8);
+            GameFixture.Frames(1);
+            Assert.NotNull(GameObject.Find("VPOSettingsCanvas"));
+            EngineLoop.PressKey(KeyCode.F8);
+            GameFixture.Frames(1);
+        }
+
         [Fact]
         public void Unload_DestroyingThePluginRemovesItsPatchesAndObjects()
         {
