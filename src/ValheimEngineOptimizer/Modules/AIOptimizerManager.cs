@@ -37,25 +37,18 @@ namespace ValheimEngineOptimizer.Modules
         public const float FullRateDistance = 40f;
         public const int FarInterval = 4;
 
-        private class Pending { public int Frames; public float Time; }
-        private static ConditionalWeakTable<BaseAI, Pending> _pending = new ConditionalWeakTable<BaseAI, Pending>();
+        private static ConditionalWeakTable<BaseAI, SkippedTime> _pending = new ConditionalWeakTable<BaseAI, SkippedTime>();
 
-        internal static void Clear() => _pending = new ConditionalWeakTable<BaseAI, Pending>();
+        internal static void Clear() => _pending = new ConditionalWeakTable<BaseAI, SkippedTime>();
 
         [HarmonyPrefix]
         private static bool Prefix(BaseAI __instance, ref float dt)
         {
             if (!Enabled || __instance == null) return true;
-            Pending p = _pending.GetOrCreateValue(__instance);
             Character character = __instance.GetComponent<Character>();
             bool busy = __instance.IsAlerted() || __instance.HaveTarget() || (character != null && character.InAttack());
-            p.Time += dt;
-            if (!busy && ++p.Frames < FarInterval && CharacterPhysicsLODPatches.DistanceToNearestPlayer(__instance.transform.position) > FullRateDistance)
-                return false;
-            dt = p.Time;
-            p.Frames = 0;
-            p.Time = 0f;
-            return true;
+            bool far = !busy && CharacterPhysicsLODPatches.DistanceToNearestPlayer(__instance.transform.position) > FullRateDistance;
+            return _pending.GetOrCreateValue(__instance).Run(far ? FarInterval : 1, ref dt);
         }
     }
 

@@ -17,8 +17,7 @@ namespace ValheimEngineOptimizer.Modules
         public static float NearDistance = 20f;
         public static float FarDistance = 50f;
 
-        private class Pending { public int Steps; public float Time; }
-        private static readonly ConditionalWeakTable<Character, Pending> _pending = new ConditionalWeakTable<Character, Pending>();
+        private static readonly ConditionalWeakTable<Character, SkippedTime> _pending = new ConditionalWeakTable<Character, SkippedTime>();
 
         /// <summary>
         /// Distance from a point to the nearest player; MaxValue when there is none.
@@ -37,13 +36,29 @@ namespace ValheimEngineOptimizer.Modules
         {
             if (!Enabled || __instance == null || __instance.IsPlayer()) return true;
             float t = (DistanceToNearestPlayer(__instance.transform.position) - NearDistance) / Mathf.Max(FarDistance - NearDistance, 0.01f);
-            int interval = Mathf.RoundToInt(Mathf.Lerp(1f, 4f, t));
-            Pending p = _pending.GetOrCreateValue(__instance);
-            p.Time += fixedDeltaTime;
-            if (++p.Steps < interval) return false;
-            fixedDeltaTime = p.Time;
-            p.Steps = 0;
-            p.Time = 0f;
+            return _pending.GetOrCreateValue(__instance).Run(Mathf.RoundToInt(Mathf.Lerp(1f, 4f, t)), ref fixedDeltaTime);
+        }
+    }
+
+    /// <summary>
+    /// Counts the updates of one throttled object; the one that runs is given the time of those
+    /// skipped before it (shared by the physics LOD and the AI throttling).
+    /// </summary>
+    internal sealed class SkippedTime
+    {
+        private int _count;
+        private float _time;
+
+        /// <summary>
+        /// True on every interval-th call, with dt then covering the skipped calls too.
+        /// </summary>
+        public bool Run(int interval, ref float dt)
+        {
+            _time += dt;
+            if (++_count < interval) return false;
+            dt = _time;
+            _count = 0;
+            _time = 0f;
             return true;
         }
     }
