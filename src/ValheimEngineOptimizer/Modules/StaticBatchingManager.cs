@@ -33,6 +33,11 @@ namespace ValheimEngineOptimizer.Modules
 
         private readonly Dictionary<Vector2s, Batch> _batches = new Dictionary<Vector2s, Batch>();
         private readonly Dictionary<Vector2s, float> _lastChange = new Dictionary<Vector2s, float>();
+        /// <summary>
+        /// The sectors of SavedBatchPoints, parsed again only when that text changes.
+        /// </summary>
+        private string _anchorsText;
+        private List<Vector2s> _anchorZones = new List<Vector2s>();
 
         private void Awake() { Instance = this; }
         private void OnDestroy() { if (Instance == this) Instance = null; }
@@ -80,7 +85,12 @@ namespace ValheimEngineOptimizer.Modules
         private void Update()
         {
             if (!Enabled) { ClearAll(); return; }
-            var wanted = new HashSet<Vector2s>(ParseAnchors(SavedBatchPoints).Select(ZoneSystem.GetZone));
+            if (!ReferenceEquals(_anchorsText, SavedBatchPoints))
+            {
+                _anchorsText = SavedBatchPoints;
+                _anchorZones = ParseAnchors(SavedBatchPoints).Select(ZoneSystem.GetZone).ToList();
+            }
+            var wanted = new HashSet<Vector2s>(_anchorZones);
             if (AutoRun && Player.m_localPlayer != null)
             {
                 Vector2s c = ZoneSystem.GetZone(Player.m_localPlayer.transform.position);
