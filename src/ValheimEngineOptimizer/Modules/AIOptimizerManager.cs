@@ -1,6 +1,6 @@
 /*
  * AI throttling of distant non-combat creatures, the per-frame pathfinding limit and the path
- * cache (J28).
+ * cache.
  */
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;

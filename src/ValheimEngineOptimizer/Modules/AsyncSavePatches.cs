@@ -1,5 +1,5 @@
 /*
- * Async world saving (J12): ZNet.SaveWorld still takes its snapshot on the main thread, but the
+ * Async world saving: ZNet.SaveWorld still takes its snapshot on the main thread, but the
  * file is written on a background task, one save after the other. A sync save (shutdown) waits
  * until the file is written.
  */

@@ -1,5 +1,5 @@
 /*
- * Character physics LOD (J29): full physics within NearDistance, a quarter of the fixed-step rate
+ * Character physics LOD: full physics within NearDistance, a quarter of the fixed-step rate
  * beyond FarDistance (12.5 Hz at 50 Hz), in proportion between. A throttled step is given the time
  * of the steps it skipped. Players are never throttled.
  */

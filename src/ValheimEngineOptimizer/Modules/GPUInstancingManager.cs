@@ -1,5 +1,5 @@
 /*
- * GPU instancing of static props and decor (J17): the materials of prefabs that
+ * GPU instancing of static props and decor: the materials of prefabs that
  * OptimizationTierResolver puts in the instancing tier get instancing turned on.
  */
 using System.Collections.Generic;

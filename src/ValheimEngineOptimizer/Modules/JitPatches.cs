@@ -1,6 +1,7 @@
 /*
- * JIT warm-up (J11): when the start screen first wakes, the methods of the game's combat and GUI
- * classes are compiled ahead (RuntimeHelpers.PrepareMethod) on a background task, once.
+ * JIT warm-up: when the start screen first wakes, the methods of the game's combat and GUI
+ * classes are compiled ahead on a background task, once: RuntimeHelpers.PrepareMethod, then the
+ * method's native code is asked for (GetFunctionPointer), which is what compiles it under Mono.
  */
 using System;
 using System.Reflection;
@@ -36,7 +37,7 @@ namespace ValheimEngineOptimizer.Modules
                     foreach (MethodInfo method in type.GetMethods(BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
                     {
                         if (method.IsAbstract || method.ContainsGenericParameters) continue;
-                        try { RuntimeHelpers.PrepareMethod(method.MethodHandle); count++; }
+                        try { RuntimeHelpers.PrepareMethod(method.MethodHandle); method.MethodHandle.GetFunctionPointer(); count++; }
                         catch (Exception) { }
                     }
                 return count;

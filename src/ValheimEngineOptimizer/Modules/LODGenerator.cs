@@ -1,5 +1,5 @@
 /*
- * Runtime LOD generation (J19). Once the game's prefabs exist, every prefab renderer whose mesh has
+ * Runtime LOD generation. Once the game's prefabs exist, every prefab renderer whose mesh has
  * at least MinVertexCount vertices gets LOD1/LOD2 meshes, read from AssetCache's disk cache or
  * simplified in background and saved there; the prefab then gets a LODGroup with the original,
  * LOD1 and LOD2.

@@ -1,5 +1,5 @@
 /*
- * Components that Plugin.Awake puts on "_VPO_LargeSceneOptimizers" (J37, J38), driven by the
+ * Components that Plugin.Awake puts on "_VPO_LargeSceneOptimizers", driven by the
  * LargeSceneConfig entries BaseBatching/BaseBatchVertexBudget and Diagnostics.
  */
 using System.Collections.Generic;

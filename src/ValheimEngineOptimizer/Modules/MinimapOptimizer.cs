@@ -1,5 +1,5 @@
 /*
- * Minimap pin optimizer (J32): the dynamic map pins are updated every UpdateInterval seconds
+ * Minimap pin optimizer: the dynamic map pins are updated every UpdateInterval seconds
  * instead of every frame, with the time that passed since their last update.
  */
 using HarmonyLib;

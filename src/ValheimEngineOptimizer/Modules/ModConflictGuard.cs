@@ -70,7 +70,7 @@ namespace ValheimEngineOptimizer.Modules
                 {
                     DisableModuleInMemory(typeof(ZoneSystemPlaceVegetationPatch), "Vegetation Spawn Slicing");
                     DisableModuleInMemory(typeof(VegetationOptimizerPatches), "Vegetation Spawn Slicing");
-                    DisableModuleInMemory(typeof(TerrainMeshPatches), "Distant Terrain & Fog Improvements");
+                    DisableModuleInMemory(typeof(TerrainMeshPatches), "Distant Terrain LOD Improvements");
                     // The flags are also set directly here, besides the mapped action that
                     // DisableModuleInMemory runs for the root class.
                     ZoneSystemPlaceVegetationPatch.Enabled = false;

@@ -5,6 +5,7 @@ using System.Reflection;
 using HarmonyLib;
 using UnityEngine;
 using VPO_WATER.Modules.ENGINE;
+using ValheimEngineOptimizer.Modules.Cache;
 
 namespace ValheimEngineOptimizer.Modules;
 
@@ -253,6 +254,15 @@ public static class RuntimeConfigDispatcher
         SyncUI();
     }
 
+    /// <summary>
+    /// A switch whose key the compatibility guard suppressed stays as the guard set it (off),
+    /// whatever the config holds.
+    /// </summary>
+    private static bool Allowed(BepInEx.Configuration.ConfigEntry<bool> entry)
+    {
+        return entry.Value && !ModConflictGuard.IsConfigSuppressed(entry.Definition.Key);
+    }
+
     private static void DispatchSettingChange(BepInEx.Configuration.ConfigEntryBase setting)
     {
         // 1. ПРОВЕРКА ВЫБОРА ПРЕСЕТА (Переключается 1-м делом)
@@ -300,7 +310,7 @@ public static class RuntimeConfigDispatcher
         }
         else if (key.Contains("Async World Saving") || key.Contains("Асинхронные сохранения"))
         {
-            AsyncSavePatches.Enabled = Plugin.AsyncSaveEnabled.Value;
+            AsyncSavePatches.Enabled = Allowed(Plugin.AsyncSaveEnabled);
         }
         else if (key.Contains("Frame Budget Guard") || key.Contains("Защита фреймрейта"))
         {
@@ -338,11 +348,17 @@ public static class RuntimeConfigDispatcher
         }
         else if (key.Contains("Vegetation Spawn") || key.Contains("спавна растительности"))
         {
-            ZoneSystemPlaceVegetationPatch.Enabled = Plugin.VegetationSpawnOptimized.Value;
+            ZoneSystemPlaceVegetationPatch.Enabled = Allowed(Plugin.VegetationSpawnOptimized);
+        }
+        else if (key.Contains("Terrain Mesh Cache") || key.Contains("Кэш мешей ландшафта"))
+        {
+            TerrainMeshCache.Enabled = Plugin.TerrainMeshCacheEnabled.Value;
+            // Initialize sets the cache up once; later calls return at once.
+            if (TerrainMeshCache.Enabled) TerrainMeshCache.Initialize();
         }
         else if (key.Contains("Distant Terrain") || key.Contains("дальности ландшафта"))
         {
-            TerrainMeshManager.Enabled = Plugin.TerrainMeshLodEnabled.Value;
+            TerrainMeshManager.Enabled = Allowed(Plugin.TerrainMeshLodEnabled);
             if (TerrainMeshManager.Enabled)
             {
                 TerrainMeshManager.ApplyCameraSettings(Camera.main);
@@ -373,7 +389,7 @@ public static class RuntimeConfigDispatcher
         }
         else if (key.Contains("Static Batching") || key.Contains("Статическое объединение") || key.Contains("Batch Settle") || key.Contains("Max Batches") || key.Contains("Base Anchors"))
         {
-            StaticBatchingManager.Enabled = Plugin.StaticBatchingEnabled.Value;
+            StaticBatchingManager.Enabled = Allowed(Plugin.StaticBatchingEnabled);
             StaticBatchingManager.AutoRun = Plugin.StaticBatchingAutoRun.Value;
             StaticBatchingManager.SettleCooldown = Plugin.StaticBatchingSettleCooldown.Value;
             StaticBatchingManager.MaxPerFrame = Plugin.StaticBatchingMaxPerFrame.Value;
@@ -429,7 +445,7 @@ public static class RuntimeConfigDispatcher
         }
         else if (key.Contains("AI Throttling") || key.Contains("Замедление далекого ИИ"))
         {
-            AIPatches.Enabled = Plugin.AiOptimizationEnabled.Value;
+            AIPatches.Enabled = Allowed(Plugin.AiOptimizationEnabled);
         }
         else if (key.Contains("Max Pathfinding Per Frame") || key.Contains("Макс. поисков путей"))
         {
@@ -437,13 +453,13 @@ public static class RuntimeConfigDispatcher
         }
         else if (key.Contains("Physics LOD") || key.Contains("LOD физики персонажей"))
         {
-            CharacterPhysicsLODPatches.Enabled = Plugin.CharacterPhysicsLODEnabled.Value;
+            CharacterPhysicsLODPatches.Enabled = Allowed(Plugin.CharacterPhysicsLODEnabled);
             CharacterPhysicsLODPatches.NearDistance = Plugin.CharacterPhysicsLODNearDist.Value;
             CharacterPhysicsLODPatches.FarDistance = Plugin.CharacterPhysicsLODFarDist.Value;
         }
         else if (key.Contains("Tamed") || key.Contains("прирученных"))
         {
-            TamedIdleOptimizer.Enabled = Plugin.TamedIdleEnabled.Value;
+            TamedIdleOptimizer.Enabled = Allowed(Plugin.TamedIdleEnabled);
             TamedIdleOptimizer.DistanceFromCombat = Plugin.TamedIdleDistanceFromCombat.Value;
             TamedIdleOptimizer.BaseDetectionRadius = Plugin.TamedIdleBaseDetectionRadius.Value;
             TamedIdleOptimizer.DisableColliders = Plugin.TamedIdleDisableColliders.Value;
@@ -451,7 +467,7 @@ public static class RuntimeConfigDispatcher
         }
         else if (key.Contains("Smart ZDO") || key.Contains("ZDO"))
         {
-            ZDOOptimizer.Enabled = Plugin.ZDOSmartSortingEnabled.Value;
+            ZDOOptimizer.Enabled = Allowed(Plugin.ZDOSmartSortingEnabled);
         }
         else if (key.Contains("Minimap") || key.Contains("миникарты"))
         {
@@ -485,7 +501,7 @@ public static class RuntimeConfigDispatcher
     {
         GCPatches.Enabled = Plugin.GcControlEnabled.Value;
         JitPatches.Enabled = Plugin.JitWarmupEnabled.Value;
-        AsyncSavePatches.Enabled = Plugin.AsyncSaveEnabled.Value;
+        AsyncSavePatches.Enabled = Allowed(Plugin.AsyncSaveEnabled);
     }
 
     private static void SyncFrameBudget()
@@ -499,9 +515,10 @@ public static class RuntimeConfigDispatcher
 
     private static void SyncTerrainAndVegetation()
     {
-        ZoneSystemPlaceVegetationPatch.Enabled = Plugin.VegetationSpawnOptimized.Value;
+        ZoneSystemPlaceVegetationPatch.Enabled = Allowed(Plugin.VegetationSpawnOptimized);
         ZoneSystemPlaceVegetationPatch.MaxBudgetMs = Plugin.VegetationSpawnBudgetMs.Value;
-        TerrainMeshManager.Enabled = Plugin.TerrainMeshLodEnabled.Value;
+        TerrainMeshCache.Enabled = Plugin.TerrainMeshCacheEnabled.Value;
+        TerrainMeshManager.Enabled = Allowed(Plugin.TerrainMeshLodEnabled);
         TerrainMeshManager.CameraFarClip = Plugin.CameraFarClipDistance.Value;
         TerrainMeshManager.LodTransitionMultiplier = Plugin.LodTransitionDistanceMult.Value;
         TerrainMeshManager.FogDistanceMultiplier = Plugin.FogDistanceMultiplier.Value;
@@ -512,7 +529,7 @@ public static class RuntimeConfigDispatcher
     private static void SyncGraphicsAndLOD()
     {
         GPUInstancingManager.Enabled = Plugin.GPUInstancingEnabled.Value;
-        StaticBatchingManager.Enabled = Plugin.StaticBatchingEnabled.Value;
+        StaticBatchingManager.Enabled = Allowed(Plugin.StaticBatchingEnabled);
         StaticBatchingManager.AutoRun = Plugin.StaticBatchingAutoRun.Value;
         StaticBatchingManager.SettleCooldown = Plugin.StaticBatchingSettleCooldown.Value;
         StaticBatchingManager.MaxPerFrame = Plugin.StaticBatchingMaxPerFrame.Value;
@@ -552,12 +569,12 @@ public static class RuntimeConfigDispatcher
 
     private static void SyncAIAndCreatures()
     {
-        AIPatches.Enabled = Plugin.AiOptimizationEnabled.Value;
+        AIPatches.Enabled = Allowed(Plugin.AiOptimizationEnabled);
         PathfindingScheduler.MaxRequestsPerFrame = Plugin.MaxPathRequestsPerFrame.Value;
-        CharacterPhysicsLODPatches.Enabled = Plugin.CharacterPhysicsLODEnabled.Value;
+        CharacterPhysicsLODPatches.Enabled = Allowed(Plugin.CharacterPhysicsLODEnabled);
         CharacterPhysicsLODPatches.NearDistance = Plugin.CharacterPhysicsLODNearDist.Value;
         CharacterPhysicsLODPatches.FarDistance = Plugin.CharacterPhysicsLODFarDist.Value;
-        TamedIdleOptimizer.Enabled = Plugin.TamedIdleEnabled.Value;
+        TamedIdleOptimizer.Enabled = Allowed(Plugin.TamedIdleEnabled);
         TamedIdleOptimizer.DistanceFromCombat = Plugin.TamedIdleDistanceFromCombat.Value;
         TamedIdleOptimizer.BaseDetectionRadius = Plugin.TamedIdleBaseDetectionRadius.Value;
         TamedIdleOptimizer.DisableColliders = Plugin.TamedIdleDisableColliders.Value;
@@ -566,7 +583,7 @@ public static class RuntimeConfigDispatcher
 
     private static void SyncNetworkAndWorld()
     {
-        ZDOOptimizer.Enabled = Plugin.ZDOSmartSortingEnabled.Value;
+        ZDOOptimizer.Enabled = Allowed(Plugin.ZDOSmartSortingEnabled);
         MinimapOptimizer.Enabled = Plugin.MinimapOptimizationEnabled.Value;
         ChunkyManager.Enabled = Plugin.ChunkyEnabled.Value;
         ChunkyManager.GenDelay = Plugin.ChunkyGenDelay.Value;

@@ -1,8 +1,8 @@
 /*
- * Static batching of settled base geometry (J18) and the base anchors of the batch hotkey (J6).
+ * Static batching of settled base geometry and the base anchors of the batch hotkey.
  * A sector's stationary building pieces are merged into one mesh per material once nothing was
  * placed or removed there for SettleCooldown seconds; the merged pieces' own renderers are turned
- * off until the sector is undone.
+ * off until the sector is undone. Pieces with a LODGroup are left out of the merge.
  */
 using System.Collections.Generic;
 using System.Globalization;
@@ -116,6 +116,8 @@ namespace ValheimEngineOptimizer.Modules
             foreach (WearNTear piece in FindObjectsByType<WearNTear>(FindObjectsSortMode.None))
             {
                 if (ZoneSystem.GetZone(piece.transform.position) != zone || OptimizationTierResolver.Resolve(piece.gameObject) != OptimizationTier.StaticBatching) continue;
+                // A piece with a LODGroup keeps drawing its own levels: merged, they would all draw at once.
+                if (piece.GetComponent<LODGroup>() != null) continue;
                 foreach (MeshRenderer r in piece.GetComponentsInChildren<MeshRenderer>())
                 {
                     Mesh mesh = r.GetComponent<MeshFilter>()?.sharedMesh;

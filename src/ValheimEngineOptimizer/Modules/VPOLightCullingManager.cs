@@ -1,5 +1,5 @@
 /*
- * Light culling (J27): the lights of the scene and of spawned objects are registered here and kept
+ * Light culling: the lights of the scene and of spawned objects are registered here and kept
  * in a CullingGroup seen from the main camera. A light whose range sphere is off-screen, or more
  * than FarDistance beyond its range from the camera, is switched off, and back on when it returns.
  */
