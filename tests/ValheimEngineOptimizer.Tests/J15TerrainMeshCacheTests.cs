@@ -5,7 +5,7 @@ using Xunit;
 namespace ValheimEngineOptimizer.Tests
 {
     // J15: a revisited, unedited terrain tile takes its mesh from the cache instead of being built
-    // again; a poked (edited) one is built again.
+    // again; a poked (edited) one, or any once the cache is switched off, is built again.
     [Collection("Game")]
     public class J15TerrainMeshCacheTests
     {
@@ -43,6 +43,16 @@ namespace ValheimEngineOptimizer.Tests
 
                 again.Poke(0, false);
                 Assert.Equal(builds + 1, s_builds);
+
+                // Switched off while running, the cache is passed by: a revisited tile is built again.
+                GameFixture.WithSettingsRestored(() =>
+                {
+                    Plugin.TerrainMeshCacheEnabled.Value = false;
+                    var other = pos + new Vector3(64f * 4, 0f, 0f);
+                    Object.DestroyImmediate(Tile(other).gameObject);
+                    Object.DestroyImmediate(Tile(other).gameObject);
+                    Assert.Equal(builds + 3, s_builds);
+                });
             }
             finally
             {

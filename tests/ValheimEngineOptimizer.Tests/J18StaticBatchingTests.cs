@@ -7,7 +7,7 @@ using Xunit;
 namespace ValheimEngineOptimizer.Tests
 {
     // J18: a saved anchor's sector has its settled building pieces combined into one mesh per
-    // material; pieces with behaviour (door, chest, fire...) stay apart; a placed piece undoes the
+    // material; pieces with behaviour (door, chest, fire...) or runtime LODs stay apart; a placed piece undoes the
     // sector until it settles; without anchor or AutoRun, or switched off, it is undone.
     [Collection("Game")]
     public class J18StaticBatchingTests
@@ -32,7 +32,7 @@ namespace ValheimEngineOptimizer.Tests
             _game.EnterWorld();
             string saved = Plugin.SavedBatchPoints.Value;
             float cooldown = Plugin.StaticBatchingSettleCooldown.Value;
-            GameObject placed = null;
+            GameObject placed = null, lodWall = null;
             try
             {
                 Plugin.StaticBatchingSettleCooldown.Value = 0.5f;
@@ -48,12 +48,18 @@ namespace ValheimEngineOptimizer.Tests
                 Assert.False(Model("wood_floor").enabled);
                 Assert.True(Model("wood_door").enabled);
 
-                // A piece placed in the sector undoes it until the sector has settled again.
+                // A piece placed in the sector undoes it until the sector has settled again. A
+                // piece with runtime LODs is left out of the merge: its levels keep drawing by themselves.
+                GameObject wall = ZNetScene.instance.GetPrefab("stone_wall_2x1");
+                for (int i = 0; i < 3000 && wall.GetComponent<LODGroup>() == null; i++) { GameFixture.Frames(1); System.Threading.Thread.Sleep(1); }
                 placed = Player.m_localPlayer.PlacePiece(ZNetScene.instance.GetPrefab("wood_floor"), StandInGame.Ground(p + new Vector3(-10f, 0f, 10f)), Quaternion.identity);
+                lodWall = Player.m_localPlayer.PlacePiece(wall, StandInGame.Ground(p + new Vector3(-10f, 0f, 6f)), Quaternion.identity);
                 GameFixture.Frames(10);
                 Assert.True(GameObject.Find(batch.name) == null);
                 batch = WaitForBatch(zone);
                 Assert.False(placed.GetComponentInChildren<MeshRenderer>().enabled);
+                Assert.Equal(3, lodWall.GetComponent<LODGroup>().lodCount);
+                Assert.All(lodWall.GetComponentsInChildren<MeshRenderer>(), r => Assert.True(r.enabled));
 
                 // Without the anchor the sector is undone; with AutoRun it is batched again.
                 Plugin.SavedBatchPoints.Value = "";
@@ -71,6 +77,7 @@ namespace ValheimEngineOptimizer.Tests
             finally
             {
                 if (placed != null) Player.m_localPlayer.RemovePiece(placed.GetComponent<Piece>());
+                if (lodWall != null) Player.m_localPlayer.RemovePiece(lodWall.GetComponent<Piece>());
                 Plugin.StaticBatchingAutoRun.Value = false;
                 Plugin.StaticBatchingEnabled.Value = true;
                 Plugin.SavedBatchPoints.Value = saved;

@@ -4,6 +4,7 @@ using BepInEx.Bootstrap;
 using HarmonyLib;
 using UnityEngine;
 using ValheimEngineOptimizer.Modules;
+using ValheimEngineOptimizer.Modules.AutoProfile;
 using Xunit;
 using Xunit.Abstractions;
 using Xunit.Sdk;
@@ -34,6 +35,7 @@ namespace ValheimEngineOptimizer.Tests
             var saveWorld = AccessTools.Method(typeof(ZNet), "SaveWorld");
             new Harmony("com.example.othermod").Patch(saveWorld, prefix: new HarmonyMethod(typeof(LateTests), nameof(ForeignPrefix)));
             Chainloader.PluginInfos["com.example.valheim_raft"] = new BepInEx.PluginInfo();
+            Chainloader.PluginInfos["com.example.expand_world"] = new BepInEx.PluginInfo();
 
             // Back to the start screen: its Awake runs the guard's late audit.
             GameFixture.LeaveWorld();
@@ -46,6 +48,18 @@ namespace ValheimEngineOptimizer.Tests
             Assert.True(ModConflictGuard.IsConfigSuppressed("Async World Saving"));
             Assert.False(HasOurPatch(saveWorld));
             Assert.False(ModConflictGuard.CanSafelyPatch(typeof(AsyncSavePatches), Plugin.ModGUID, out _));
+            Assert.True(ModConflictGuard.IsConfigSuppressed(Plugin.TerrainMeshLodEnabled.Definition.Key));
+
+            // A preset chosen afterwards, and a live edit, leave the isolated modules off.
+            GameFixture.WithSettingsRestored(() =>
+            {
+                AutoOptimizationManager.ApplyPreset(OptimizationPreset.Potato, saveAsync: false);
+                Plugin.StaticBatchingMaxPerFrame.Value = 3;
+            });
+            Assert.False(StaticBatchingManager.Enabled);
+            Assert.False(AsyncSavePatches.Enabled);
+            Assert.False(TerrainMeshManager.Enabled);
+            Assert.False(ZoneSystemPlaceVegetationPatch.Enabled);
         }
 
         // J5 on the start screen (the guard test above has brought it back): the cloned main-menu
