@@ -51,7 +51,7 @@ namespace ValheimEngineOptimizer.Tests
                 // A piece placed in the sector undoes it until the sector has settled again. A
                 // piece with runtime LODs is left out of the merge: its levels keep drawing by themselves.
                 GameObject wall = ZNetScene.instance.GetPrefab("stone_wall_2x1");
-                for (int i = 0; i < 3000 && wall.GetComponent<LODGroup>() == null; i++) { GameFixture.Frames(1); System.Threading.Thread.Sleep(1); }
+                J19LODGeneratorTests.WaitForLODGroup(wall);
                 placed = Player.m_localPlayer.PlacePiece(ZNetScene.instance.GetPrefab("wood_floor"), StandInGame.Ground(p + new Vector3(-10f, 0f, 10f)), Quaternion.identity);
                 lodWall = Player.m_localPlayer.PlacePiece(wall, StandInGame.Ground(p + new Vector3(-10f, 0f, 6f)), Quaternion.identity);
                 GameFixture.Frames(10);

@@ -15,7 +15,7 @@ namespace ValheimEngineOptimizer.Tests
         private readonly GameFixture _game;
         public J19LODGeneratorTests(GameFixture game) { _game = game; }
 
-        private static LODGroup WaitForLODGroup(GameObject prefab)
+        internal static LODGroup WaitForLODGroup(GameObject prefab)
         {
             // The simplifier runs on a worker thread: wait for it in real time, not in frames.
             var clock = System.Diagnostics.Stopwatch.StartNew();
