@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using UnityEngine;
@@ -73,6 +74,9 @@ namespace ValheimEngineOptimizer.Tests
             _game.EnterWorld();
             VPOSettingsMenu.ToggleSettingsMenu();
             GameObject canvas = GameObject.Find("VPOSettingsCanvas");
+            // A locale with a decimal comma: the fields still read back the values they show.
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
             try
             {
                 Transform perFrame = Find(canvas, "Row_Max Batches Per Frame");
@@ -88,6 +92,7 @@ namespace ValheimEngineOptimizer.Tests
             }
             finally
             {
+                CultureInfo.CurrentCulture = culture;
                 Plugin.StaticBatchingMaxPerFrame.Value = 1;
                 Plugin.StaticBatchingSettleCooldown.Value = 2f;
                 VPOSettingsMenu.ToggleSettingsMenu();

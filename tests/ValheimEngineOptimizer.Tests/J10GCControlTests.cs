@@ -1,4 +1,5 @@
 using System;
+using System.Reflection;
 using UnityEngine;
 using ValheimEngineOptimizer.Modules;
 using Xunit;
@@ -34,6 +35,28 @@ namespace ValheimEngineOptimizer.Tests
             {
                 Plugin.GcControlEnabled.Value = true;
                 p.SetMoveDir(dir);
+            }
+        }
+
+        // The 45 s watchdog ends low-latency mode for good while the player stays busy.
+        [Fact]
+        public void LowLatencyModeStaysOffAfterItsTimeCapWhileThePlayerStaysBusy()
+        {
+            FieldInfo inLowLatency = typeof(GCPatches).GetField("_isInLowLatency", BindingFlags.NonPublic | BindingFlags.Static);
+            StandInWorld world = WorldPause.AtBase();
+            Player p = Player.m_localPlayer;
+            try
+            {
+                p.SetMoveDir(Vector3.forward);
+                GameFixture.Frames(1);
+                Assert.True((bool)inLowLatency.GetValue(null));
+                for (int i = 0; i < 100; i++) EngineLoop.RunFrame(0.5f);
+                Assert.False((bool)inLowLatency.GetValue(null));
+            }
+            finally
+            {
+                p.SetMoveDir(Vector3.zero);
+                world.enabled = true;
             }
         }
     }

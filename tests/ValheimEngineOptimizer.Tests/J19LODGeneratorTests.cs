@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using UnityEngine;
@@ -82,6 +83,37 @@ namespace ValheimEngineOptimizer.Tests
             }
             Assert.Null(light.GetComponent<LODGroup>());
             Assert.False(File.Exists(CacheFile("j19_light")));
+        }
+
+        // An n x n grid of unit quads whose height follows x; returns the simplified grid's area
+        // seen from above and how many of its faces turned over.
+        private static float SimplifiedArea(int n, Func<float, float> height, float quality, out int turned)
+        {
+            var vertices = new List<Vector3>();
+            var triangles = new List<int>();
+            for (int z = 0; z <= n; z++) for (int x = 0; x <= n; x++) vertices.Add(new Vector3(x, height(x), z));
+            for (int z = 0; z < n; z++) for (int x = 0; x < n; x++) { int a = z * (n + 1) + x; triangles.AddRange(new[] { a, a + n + 1, a + 1, a + 1, a + n + 1, a + n + 2 }); }
+            SerializableMesh result = MeshSimplifier.Simplify(new SerializableMesh { Name = "grid", Vertices = vertices.ToArray(), SubMeshTriangles = new[] { triangles.ToArray() } }, quality);
+            int[] t = result.SubMeshTriangles[0];
+            Vector3[] v = result.Vertices;
+            float area = 0f;
+            turned = 0;
+            for (int i = 0; i < t.Length; i += 3)
+            {
+                float up = Vector3.Cross(v[t[i + 1]] - v[t[i]], v[t[i + 2]] - v[t[i]]).y;
+                area += up / 2f;
+                if (up < -1e-4f) turned++;
+            }
+            return area;
+        }
+
+        // The simplifier keeps an open border where it is and turns no face over.
+        [Fact]
+        public void SimplifiedGridKeepsItsBorderAndTurnsNoFaceOver()
+        {
+            Assert.InRange(SimplifiedArea(12, x => 0f, 0.25f, out _), 0.95f * 144f, 144.01f);
+            SimplifiedArea(12, x => -Math.Abs(x - 6f) * 1.5f, 0.1f, out int turned);
+            Assert.Equal(0, turned);
         }
     }
 }

@@ -34,7 +34,8 @@ namespace ValheimEngineOptimizer.Tests
             {
                 go.transform.position = cam.transform.position + new Vector3(Plugin.SceneLODFarDist.Value + 800f, 0f, 0f);
                 GameFixture.Frames(100);
-                Assert.False(group.enabled);
+                // The group stays enabled: a disabled one would draw all its levels at once.
+                Assert.True(group.enabled);
                 Assert.Equal(2, group.forcedLOD);
                 for (int i = 0; i < 100; i++) { go.transform.position = Camera.main.transform.position; GameFixture.Frames(1); }
                 Assert.True(group.enabled);

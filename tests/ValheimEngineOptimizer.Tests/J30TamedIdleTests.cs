@@ -23,6 +23,9 @@ namespace ValheimEngineOptimizer.Tests
             {
                 foreach (Character c in Character.GetAllCharacters().Where(c => c.GetComponent<MonsterAI>() != null && !c.IsTamed()).ToList())
                     ZNetScene.instance.Destroy(c.gameObject);
+                // A rigidbody made kinematic since spawn is what wake-up puts back.
+                foreach (Character c in Character.GetAllCharacters().Where(c => c.IsTamed()))
+                    c.GetComponent<Rigidbody>().isKinematic = true;
                 Player player = Player.m_localPlayer;
                 player.transform.position = StandInGame.Ground(world.m_base + new Vector3(0f, 0f, 20f));
                 Character wolf = null;
@@ -38,8 +41,14 @@ namespace ValheimEngineOptimizer.Tests
                 GameFixture.Frames(1);
                 Assert.False(TamedIdleOptimizer.IsSleeping(wolf));
                 Assert.True(wolf.GetComponent<BaseAI>().enabled);
+                Assert.True(wolf.GetComponent<Rigidbody>().isKinematic);
             }
-            finally { world.enabled = true; }
+            finally
+            {
+                foreach (Character c in Character.GetAllCharacters().Where(c => c.IsTamed()))
+                    c.GetComponent<Rigidbody>().isKinematic = false;
+                world.enabled = true;
+            }
         }
     }
 }

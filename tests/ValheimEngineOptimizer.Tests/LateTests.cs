@@ -32,17 +32,24 @@ namespace ValheimEngineOptimizer.Tests
         [Fact]
         public void Guard_KnownModAndForeignHookIsolateTheirModulesAtLateAudit()
         {
+            // Back to the start screen: its Awake runs the guard's late audit, which checks the
+            // plug-in list again even in KnownOnly mode.
+            Chainloader.PluginInfos["com.example.valheim_raft"] = new BepInEx.PluginInfo();
+            ModConflictGuard.Sensitivity = ConflictSensitivity.KnownOnly;
+            try
+            {
+                GameFixture.LeaveWorld();
+                StandInGame.StartScreen();
+            }
+            finally { ModConflictGuard.Sensitivity = ConflictSensitivity.Conservative; }
+            Assert.Contains("ValheimRAFT", string.Join("\n", ModConflictGuard.GetConflictReport()));
+
             var saveWorld = AccessTools.Method(typeof(ZNet), "SaveWorld");
             new Harmony("com.example.othermod").Patch(saveWorld, prefix: new HarmonyMethod(typeof(LateTests), nameof(ForeignPrefix)));
-            Chainloader.PluginInfos["com.example.valheim_raft"] = new BepInEx.PluginInfo();
             Chainloader.PluginInfos["com.example.expand_world"] = new BepInEx.PluginInfo();
-
-            // Back to the start screen: its Awake runs the guard's late audit.
-            GameFixture.LeaveWorld();
             StandInGame.StartScreen();
 
             var report = string.Join("\n", ModConflictGuard.GetConflictReport());
-            Assert.Contains("ValheimRAFT", report);
             Assert.Contains("ZNet.SaveWorld", report);
             Assert.False(StaticBatchingManager.Enabled);
             Assert.True(ModConflictGuard.IsConfigSuppressed("Async World Saving"));

@@ -12,8 +12,8 @@ namespace ValheimEngineOptimizer.Modules
         private static bool _initialized = false;
 
         /// <summary>
-        /// Matched by exact runtime type, so subclasses of these types are not caught unless they
-        /// are listed too.
+        /// Matched by runtime type or any of its base types, so subclasses of these types are caught
+        /// too.
         /// </summary>
         private static readonly HashSet<System.Type> BlacklistTypes = new HashSet<System.Type>
         {
@@ -130,9 +130,8 @@ namespace ValheimEngineOptimizer.Modules
                     Component comp = components[i];
                     if (comp == null) continue;
 
-                    System.Type type = comp.GetType();
-
-                    if (BlacklistTypes.Contains(type)) return true;
+                    for (System.Type type = comp.GetType(); type != null; type = type.BaseType)
+                        if (BlacklistTypes.Contains(type)) return true;
 
                     // Non-kinematic rigidbodies are driven by physics, so they are excluded from
                     // batching.

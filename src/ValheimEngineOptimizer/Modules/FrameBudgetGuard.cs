@@ -189,6 +189,8 @@ namespace ValheimEngineOptimizer.Modules
 
         private void OnDestroy()
         {
+            // A duplicate destroyed by Awake leaves the live guard and its throttle alone.
+            if (Instance != this) return;
             ResetToDefaults();
             Instance = null;
         }
@@ -203,6 +205,7 @@ namespace ValheimEngineOptimizer.Modules
         /// </summary>
         private static readonly AccessTools.FieldRef<Character, Animator> _animatorRef =
             AccessTools.FieldRefAccess<Character, Animator>("m_animator");
+        private static bool _catchUpApplied;
 
         [HarmonyPatch(typeof(Player), "OnSpawned")]
         [HarmonyPostfix]
@@ -246,6 +249,8 @@ namespace ValheimEngineOptimizer.Modules
             // the catch-up factor.
             if (player.InAttack() || player.IsDrawingBow() || player.InDodge() || player.InMinorAction() || player.IsStaggering() || player.IsBlocking()) 
             {
+                // A catch-up speed set while moving is taken back first.
+                if (_catchUpApplied) { animator.speed = 1f; _catchUpApplied = false; }
                 return;
             }
 
@@ -262,11 +267,13 @@ namespace ValheimEngineOptimizer.Modules
                         // clamped to the 1.0–1.35 range.
                         float speedRatio = unscaledDeltaTime / normalDeltaTime;
                         animator.speed = Mathf.Clamp(speedRatio, 1f, 1.35f);
+                        _catchUpApplied = true;
                         return;
                     }
                 }
             }
 
+            _catchUpApplied = false;
             // Speeds of 1.4 and above are treated as set elsewhere and left untouched; only speeds
             // below that are returned to 1.
             if (animator.speed != 1f && animator.speed < 1.4f) 

@@ -22,6 +22,9 @@ namespace ValheimEngineOptimizer.Modules
         private const float MAX_LOW_LATENCY_SECONDS = 45.0f;
         private static float _lowLatencyStartTime = -1f;
         private static bool _isInLowLatency = false;
+        // Set when the watchdog ends a busy period, so low latency is not entered again until the
+        // player has been idle.
+        private static bool _lowLatencyCapReached = false;
 
         // Heartbeat tracking to unload unused assets in the background
         private static float _lastProactiveUnloadTime = 0f;
@@ -84,7 +87,7 @@ namespace ValheimEngineOptimizer.Modules
 
             bool isPlayerBusy = IsPlayerBusy();
 
-            if (isPlayerBusy && !_isInLowLatency)
+            if (isPlayerBusy && !_isInLowLatency && !_lowLatencyCapReached)
             {
                 try
                 {
@@ -103,7 +106,9 @@ namespace ValheimEngineOptimizer.Modules
             else if (_isInLowLatency && Time.unscaledTime - _lowLatencyStartTime > MAX_LOW_LATENCY_SECONDS)
             {
                 ExitLowLatency();
+                _lowLatencyCapReached = true;
             }
+            if (!isPlayerBusy) _lowLatencyCapReached = false;
 
             // Periodic unloads run only while the player is idle, at most once every 300 s.
             if (!isPlayerBusy)

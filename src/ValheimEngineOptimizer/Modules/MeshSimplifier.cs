@@ -208,12 +208,14 @@ namespace ValheimEngineOptimizer.Modules
 
                     CalculateEdgeError(u1, u2, _uniquePositionsCache, uniqueQuadrics, uniqueBoundaryFlags, out var optimalPos);
 
-                    // vertexRefCounts[u2] limits the check to the triangles that touch u2 at the
-                    // start of this pass.
-                    if (!WouldFlip(u1, u2, optimalPos, _uniquePositionsCache, _trianglesCache, refs, vertexRefs, vertexRefCounts[u2]))
+                    // Both ends move to optimalPos, so the triangles that touch u2 and those that
+                    // touch u1 at the start of this pass are checked.
+                    if (!WouldFlip(u1, u2, optimalPos, _uniquePositionsCache, _trianglesCache, refs, vertexRefs, vertexRefCounts[u2]) &&
+                        !WouldFlip(u2, u1, optimalPos, _uniquePositionsCache, _trianglesCache, refs, vertexRefs, vertexRefCounts[u1]))
                     {
-                        _uniquePositionsCache[u1] = optimalPos;
                         uniqueQuadrics[u1] += uniqueQuadrics[u2];
+                        // The survivor takes over a removed border vertex's pin.
+                        uniqueBoundaryFlags[u1] |= uniqueBoundaryFlags[u2];
                         uniqueIsTouched[u1] = false; uniqueIsTouched[u2] = false;
 
                         float lerpFactor = 0.5f;
@@ -223,6 +225,7 @@ namespace ValheimEngineOptimizer.Modules
                         // Projects the new position onto the edge to get the blend weight for
                         // attributes; edges shorter than 0.001 units keep 0.5.
                         if (edgeSqr > 1e-6f) lerpFactor = Mathf.Clamp01(Vector3.Dot(optimalPos - p1, edge) / edgeSqr);
+                        _uniquePositionsCache[u1] = optimalPos;
 
                         var sV = uniqueOriginalToVertices[u1];
                         var dV = uniqueOriginalToVertices[u2];
@@ -294,8 +297,8 @@ namespace ValheimEngineOptimizer.Modules
                     }
                 }
                 // A pass with no collapse means no edge remains that passes the flip test, so
-                // later passes would do nothing.
-                if (collapsedInIter == 0) break;
+                // later passes would do nothing; a reached target also ends the passes.
+                if (collapsedInIter == 0 || _trianglesCache.Count - removedCount <= targetTriangles) break;
             }
 
             // Build Final Mesh

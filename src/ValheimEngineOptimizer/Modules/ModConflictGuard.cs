@@ -175,8 +175,7 @@ namespace ValheimEngineOptimizer.Modules
 
             RunKnownPluginScan();
 
-            // In KnownOnly mode only the plugin list is checked. PerformLateCompatibilityAudit
-            // also returns early in that mode, so the known-plugin scan then runs only once, here.
+            // In KnownOnly mode only the plugin list is checked, here and again at the late audit.
             if (Sensitivity != ConflictSensitivity.KnownOnly)
             {
                 ScanActiveHarmonyPatches();
@@ -656,10 +655,11 @@ namespace ValheimEngineOptimizer.Modules
         {
             // Runs after other plugins have applied their patches. Rules that already fired are
             // skipped, and repeated dynamic reports are deduplicated.
-            if (!Enabled || Sensitivity == ConflictSensitivity.KnownOnly) return;
+            if (!Enabled) return;
 
             RunKnownPluginScan();
-            ScanActiveHarmonyPatches();
+            if (Sensitivity != ConflictSensitivity.KnownOnly)
+                ScanActiveHarmonyPatches();
         }
 
         public static bool IsConfigSuppressed(string configKey)

@@ -347,7 +347,8 @@ namespace ValheimEngineOptimizer.Modules
 
         public static void ReturnObject(GameObject instance)
         {
-            TryReturnObject(instance);
+            // An object the pool does not take is destroyed, as the caller asked to be rid of it.
+            if (!TryReturnObject(instance) && instance != null) Destroy(instance);
         }
 
         private static void CleanupObjectState(PooledObject pooled)

@@ -90,9 +90,11 @@ namespace ValheimEngineOptimizer.Modules
             GpuTimingsAvailable = true;
             LastGpuMs = _timings[0].gpuFrameTime;
             // A screen size change, automatic resolution being switched on, or a resolution this
-            // code did not write all reset the baseline to the current state with scale 1.
+            // code did not write all reset the baseline to the current state with scale 1; a
+            // reduced height written here is handed back first, so it never becomes the baseline.
             if (!_ownsResolution || _screenHeight != Screen.height || _screenWidth != Screen.width || UpscaledFrameBuffer.m_autoTargetResolution || UpscaledFrameBuffer.m_targetResolutionVertical != _writtenResolution)
             {
+                RestoreResolution();
                 _originalResolution = UpscaledFrameBuffer.m_targetResolutionVertical;
                 _originalAutomatic = UpscaledFrameBuffer.m_autoTargetResolution;
                 _screenHeight = Screen.height;

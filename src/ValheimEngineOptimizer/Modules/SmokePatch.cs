@@ -112,6 +112,14 @@ namespace ValheimEngineOptimizer.Modules
             if (fadeTimer >= 0f)
             {
                 fadeTimer += deltaTime;
+                // Alpha falls from 1 to 0 over the fade time.
+                Renderer renderer = __instance.GetComponentInChildren<Renderer>();
+                if (renderer != null && renderer.material != null)
+                {
+                    Color color = renderer.material.color;
+                    color.a = 1f - Mathf.Clamp01(fadeTimer / _fadeTimeValRef(__instance));
+                    renderer.material.color = color;
+                }
                 if (fadeTimer >= _fadeTimeValRef(__instance))
                 {
                     UnityEngine.Object.Destroy(__instance.gameObject);

@@ -54,6 +54,7 @@ namespace ValheimEngineOptimizer.Modules
         private bool _originalAnimatorEnabled = false;
         private float _originalAnimatorSpeed = 1f;
         private bool _originalRigidbodyKinematic = false;
+        private bool _collidersDisabled = false;
         /// <summary>
         /// Index-aligned with _colliders; filled in Awake and refreshed only when colliders are
         /// disabled.
@@ -396,7 +397,8 @@ namespace ValheimEngineOptimizer.Modules
             }
 
             // Disable colliders only when configured
-            if (DisableColliders && _colliders != null)
+            _collidersDisabled = DisableColliders && _colliders != null;
+            if (_collidersDisabled)
             {
                 for (int i = 0; i < _colliders.Length; i++)
                 {
@@ -411,7 +413,8 @@ namespace ValheimEngineOptimizer.Modules
                 }
             }
 
-            // Keep kinematic for stability
+            // Keep kinematic for stability; the current state is what wake-up puts back.
+            if (_rigidbody != null) _originalRigidbodyKinematic = _rigidbody.isKinematic;
             if (_rigidbody != null && !_rigidbody.isKinematic)
             {
                 _rigidbody.linearVelocity = Vector3.zero;
@@ -434,8 +437,8 @@ namespace ValheimEngineOptimizer.Modules
                 _sleepingCharacters.Remove(_character);
             }
 
-            // Restore physics
-            if (_colliders != null && _originalColliderStates != null)
+            // Restore physics; colliders only if sleep disabled them
+            if (_collidersDisabled && _originalColliderStates != null)
             {
                 for (int i = 0; i < _colliders.Length; i++)
                 {

@@ -410,7 +410,9 @@ namespace ValheimEngineOptimizer.Modules.Cache
         /// </summary>
         public static void InvalidateOnPokePrefix(Heightmap __instance)
         {
-            if (!Enabled || !_isInitialized)
+            // Edits are recorded even while caching is switched off, so switching it back on
+            // cannot restore terrain from before them.
+            if (!_isInitialized)
                 return;
 
             try

@@ -86,7 +86,8 @@ namespace ValheimEngineOptimizer.Modules
         /// </summary>
         private void OnGUI()
         {
-            if (!_isListening) return;
+            // The same start-up delay as Update, so the key that started listening is not bound.
+            if (!_isListening || Time.unscaledTime - _startTime < 0.08f) return;
 
             Event e = Event.current;
             if (e != null && e.isKey)

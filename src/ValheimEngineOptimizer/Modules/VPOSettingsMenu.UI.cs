@@ -533,7 +533,7 @@ namespace ValheimEngineOptimizer.Modules
             var inputBgLayout = inputBg.AddComponent<LayoutElement>();
             inputBgLayout.flexibleWidth = 1f;
 
-            string defaultStr = entry.BoxedValue != null ? entry.BoxedValue.ToString() : "";
+            string defaultStr = Convert.ToString(entry.BoxedValue, CultureInfo.InvariantCulture);
             var inputText = MakeText("Text", inputBg.transform, defaultStr, 15, Color.white, FontStyle.Normal);
             inputText.alignment = TextAnchor.MiddleCenter;
 
@@ -547,12 +547,12 @@ namespace ValheimEngineOptimizer.Modules
             inputField.onEndEdit.AddListener(val =>
             {
                 // Input that does not parse, or a type not handled here, puts the field back to
-                // the stored value so the text never differs from the config. Floats parse with
-                // the invariant culture, so "1.5" is read the same in every locale.
+                // the stored value so the text never differs from the config. Floats are written
+                // and parsed with the invariant culture, so "1.5" is read the same in every locale.
                 if (entry.SettingType == typeof(int) && int.TryParse(val, out int i)) entry.BoxedValue = i;
-                else if (entry.SettingType == typeof(float) && float.TryParse(val, NumberStyles.Any, CultureInfo.InvariantCulture, out float f)) entry.BoxedValue = f;
+                else if (entry.SettingType == typeof(float) && float.TryParse(val, NumberStyles.Float, CultureInfo.InvariantCulture, out float f)) entry.BoxedValue = f;
                 else if (entry.SettingType == typeof(string)) entry.BoxedValue = val;
-                else inputField.text = entry.BoxedValue?.ToString() ?? "";
+                else inputField.text = Convert.ToString(entry.BoxedValue, CultureInfo.InvariantCulture);
             });
 
             if (showSteppers)
@@ -583,7 +583,7 @@ namespace ValheimEngineOptimizer.Modules
 
             // Refreshing rewrites the field text from the stored value and drops any unsaved
             // typing.
-            return () => { inputField.text = entry.BoxedValue?.ToString() ?? ""; };
+            return () => { inputField.text = Convert.ToString(entry.BoxedValue, CultureInfo.InvariantCulture); };
         }
 
         private static void StepValue(ConfigEntryBase entry, InputField inputField, float direction)
@@ -609,7 +609,7 @@ namespace ValheimEngineOptimizer.Modules
             else if (entry.SettingType == typeof(float))
             {
                 float currentVal = 0f;
-                if (!float.TryParse(inputField.text, NumberStyles.Any, CultureInfo.InvariantCulture, out currentVal) && entry.BoxedValue is float v) currentVal = v;
+                if (!float.TryParse(inputField.text, NumberStyles.Float, CultureInfo.InvariantCulture, out currentVal) && entry.BoxedValue is float v) currentVal = v;
 
                 float step = 0.1f;
                 // Near zero the step shrinks so small values can be adjusted. For example, 0.12

@@ -1,10 +1,11 @@
 /*
  * Every 1.5 seconds, samples the main camera position and starts a coroutine over all scene
- * LODGroups. Groups beyond FarDistance are forced to their last level and disabled. Nearer groups
- * that are disabled get re-enabled and returned to automatic selection. The camera is cached and
- * fetched again only when it is lost or inactive.
+ * LODGroups. Groups beyond FarDistance are forced to their last level and stay enabled, so they
+ * still cull their other levels. Nearer groups forced here are returned to automatic selection.
+ * The camera is cached and fetched again only when it is lost or inactive.
  */
 using System.Collections;
+using System.Collections.Generic;
 using UnityEngine;
 
 namespace VPO_WATER.Modules.ENGINE
@@ -15,6 +16,7 @@ namespace VPO_WATER.Modules.ENGINE
         private const float Interval = 1.5f;
         public static float FarDistance = 110f;
         private Camera _mainCam;
+        private readonly HashSet<LODGroup> _forced = new HashSet<LODGroup>();
 
         private void Update()
         {
@@ -34,6 +36,7 @@ namespace VPO_WATER.Modules.ENGINE
         {
             var lods = FindObjectsByType<LODGroup>(FindObjectsSortMode.None);
             if (lods == null || lods.Length == 0) yield break;
+            _forced.RemoveWhere(g => g == null);
 
             // Comparing squared distances avoids a square root per object. At the default of 110,
             // the threshold is 12100.
@@ -48,17 +51,15 @@ namespace VPO_WATER.Modules.ENGINE
 
                 if (distSq > farSqr)
                 {
-                    if (lod.enabled)
+                    if (_forced.Add(lod))
                     {
                         lod.ForceLOD(lod.lodCount - 1);
-                        lod.enabled = false;
                     }
                 }
                 else
                 {
-                    if (!lod.enabled)
+                    if (_forced.Remove(lod))
                     {
-                        lod.enabled = true;
                         lod.ForceLOD(-1);
                     }
                 }

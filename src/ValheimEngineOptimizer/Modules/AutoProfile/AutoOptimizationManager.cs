@@ -42,9 +42,9 @@ namespace ValheimEngineOptimizer.Modules.AutoProfile
         public static void Initialize(ConfigFile config)
         {
             if (config == null) return;
-            // Each T call takes the English, Russian, Ukrainian and Spanish texts, in that order.
-            string section = LocalizationHelper.T("0. Optimization Preset", "0. Шаблон конфигурации", "0. Шаблон конфігурації", "0. Plantilla de Optimización");
-            string key     = LocalizationHelper.T("Active Preset Profile", "Текущий шаблон", "Поточний шаблон", "Plantilla Activa");
+            // Each call takes the English, Russian, Ukrainian and Spanish texts, in that order.
+            string section = ConfigLocalization.Name("0. Optimization Preset", "0. Шаблон конфигурации", "0. Шаблон конфігурації", "0. Plantilla de Optimización");
+            string key     = ConfigLocalization.Name("Active Preset Profile", "Текущий шаблон", "Поточний шаблон", "Plantilla Activa");
             string desc    = LocalizationHelper.T(
                 "Optimization template:\n- Normal: balanced mod defaults.\n- Potato: maximum performance for low-end PCs.\n- High: maximum quality (closest to vanilla).",
                 "Шаблон оптимизации:\n- Нормальный: базовые настройки мода по умолчанию.\n- Картошка: максимальный FPS для слабых ПК.\n- High: максимальное качество (минимум отличий от ванилы).",
@@ -52,8 +52,9 @@ namespace ValheimEngineOptimizer.Modules.AutoProfile
                 "Plantilla de optimización:\n- Normal: valores predeterminados equilibrados.\n- Patata: máximo rendimiento para PC de bajos recursos.\n- High: máxima calidad (más cercano a vanilla)."
             );
 
-            // The section and key are the localized strings, so the stored names depend on the
-            // active language; Normal is used when nothing is saved under those names.
+            // The section and key are stored under their English names; a choice saved under a
+            // translated name is carried over by ConfigLocalization.Migrate. Normal is used when
+            // nothing is saved.
             SelectedPreset = config.Bind(section, key, OptimizationPreset.Normal, desc);
         }
 
