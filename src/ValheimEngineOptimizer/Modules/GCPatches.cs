@@ -108,11 +108,12 @@ namespace ValheimEngineOptimizer.Modules
                 ExitLowLatency();
                 _lowLatencyCapReached = true;
             }
-            if (!isPlayerBusy) _lowLatencyCapReached = false;
 
-            // Periodic unloads run only while the player is idle, at most once every 300 s.
+            // While the player is idle the watchdog is rearmed, and periodic unloads run at most
+            // once every 300 s.
             if (!isPlayerBusy)
             {
+                _lowLatencyCapReached = false;
                 if (Time.unscaledTime - _lastProactiveUnloadTime >= PROACTIVE_UNLOAD_INTERVAL)
                 {
                     TriggerSafeAssetUnload();

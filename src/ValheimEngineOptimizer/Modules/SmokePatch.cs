@@ -114,11 +114,12 @@ namespace ValheimEngineOptimizer.Modules
                 fadeTimer += deltaTime;
                 // Alpha falls from 1 to 0 over the fade time.
                 Renderer renderer = __instance.GetComponentInChildren<Renderer>();
-                if (renderer != null && renderer.material != null)
+                Material material = renderer != null ? renderer.material : null;
+                if (material != null)
                 {
-                    Color color = renderer.material.color;
+                    Color color = material.color;
                     color.a = 1f - Mathf.Clamp01(fadeTimer / _fadeTimeValRef(__instance));
-                    renderer.material.color = color;
+                    material.color = color;
                 }
                 if (fadeTimer >= _fadeTimeValRef(__instance))
                 {
