@@ -4,7 +4,7 @@ using Xunit;
 
 namespace ValheimEngineOptimizer.Tests
 {
-    // J2 localized names and migration, J3 presets, J4 live settings.
+    // Localized names and migration, presets, live settings.
     [Collection("Game")]
     public class ConfigTests
     {

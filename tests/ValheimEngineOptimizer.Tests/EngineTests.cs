@@ -4,7 +4,7 @@ using Xunit;
 
 namespace ValheimEngineOptimizer.Tests
 {
-    // J8 engine core, J9 intro skipping, J39 thread priority: all applied while the game starts.
+    // Engine core, intro skipping, thread priority: all applied while the game starts.
     [Collection("Game")]
     public class EngineTests
     {

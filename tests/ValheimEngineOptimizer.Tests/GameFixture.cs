@@ -35,8 +35,9 @@ namespace ValheimEngineOptimizer.Tests
             string plugins = Path.Combine(Root, "BepInEx", "plugins");
             Directory.CreateDirectory(plugins);
             Directory.CreateDirectory(Path.GetDirectoryName(ConfigPath));
-            // A value saved under the Russian names of an earlier version (J2 reads it back).
-            // Base renderer batching (J37) cannot be undone in a running world, so it starts off and
+            // A value saved under the Russian names of an earlier version (the migration test reads
+            // it back).
+            // Base renderer batching cannot be undone in a running world, so it starts off and
             // its test, in a collection of its own, turns it on after the "Game" collection.
             File.WriteAllText(ConfigPath, "[7. Текстуры и Частицы]\nВремя жизни частиц огня (сек) = 1.5\n[11. Large Scene Optimizations]\nBase Renderer Batching = false\n");
             File.Copy(typeof(Plugin).Assembly.Location, Path.Combine(plugins, "ValheimEngineOptimizer.dll"));

@@ -11,8 +11,8 @@ using Xunit.Sdk;
 
 namespace ValheimEngineOptimizer.Tests
 {
-    // Runs after every other test, in name order: J7 isolates modules for good, and the last test
-    // unloads the plug-in (J1).
+    // Runs after every other test, in name order: the guard test isolates modules for good, and
+    // the last test unloads the plug-in.
     [Collection("Late")]
     [TestCaseOrderer("ValheimEngineOptimizer.Tests.TestsByName", "ValheimEngineOptimizer.Tests")]
     public class LateTests
@@ -69,8 +69,8 @@ namespace ValheimEngineOptimizer.Tests
             Assert.False(ZoneSystemPlaceVegetationPatch.Enabled);
         }
 
-        // J5 on the start screen (the guard test above has brought it back): the cloned main-menu
-        // button and the hotkey open the overlay, the hotkey closes it again.
+        // The settings menu on the start screen (the guard test above has brought it back): the
+        // cloned main-menu button and the hotkey open the overlay, the hotkey closes it again.
         [Fact]
         public void Menu_StartScreenButtonAndHotkeyOpenTheOverlay()
         {

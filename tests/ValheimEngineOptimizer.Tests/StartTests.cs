@@ -3,7 +3,7 @@ using Xunit;
 
 namespace ValheimEngineOptimizer.Tests
 {
-    // J1: the loader creates Plugin, which binds its settings, saves them and patches the game.
+    // The loader creates Plugin, which binds its settings, saves them and patches the game.
     [Collection("Game")]
     public class StartTests
     {
