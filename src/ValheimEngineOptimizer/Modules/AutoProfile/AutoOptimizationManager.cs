@@ -117,7 +117,6 @@ namespace ValheimEngineOptimizer.Modules.AutoProfile
         /// </summary>
         private static void ApplyPotatoPreset()
         {
-            // Genesis
             SetVal(Plugin.AsyncUploadBufferMB, 32);
             SetVal(Plugin.AsyncUploadTimeSliceMs, 4);
             SetVal(Plugin.ProcessPriority, ProcessPriorityMode.High);
@@ -133,7 +132,6 @@ namespace ValheimEngineOptimizer.Modules.AutoProfile
             SetVal(Plugin.PlayerUnscaledAnimations, true);
             SetVal(Plugin.VegetationSpawnOptimized, true);
 
-            // Tier 2
             SetVal(Plugin.TerrainMeshCacheEnabled, true);
             // The cache cap doubles per tier (16, 32 and 64 MB), as the upload buffer does (32, 64
             // and 128 MB).
@@ -149,7 +147,6 @@ namespace ValheimEngineOptimizer.Modules.AutoProfile
             SetVal(Plugin.LOD2Quality, 0.1f);
             SetVal(Plugin.VanillaCameraCacheEnabled, true);
 
-            // Faza 3
             SetVal(Plugin.MipmapStreamingEnabled, true);
             // The budget doubles per tier (256, 512 and 1024 MB) while the maximum level reduction
             // falls (3, 2 and 1).
@@ -164,7 +161,6 @@ namespace ValheimEngineOptimizer.Modules.AutoProfile
             SetVal(Plugin.ObjectPoolingEnabled, true);
             SetVal(Plugin.LightCullingEnabled, true);
 
-            // Faza 4
             SetVal(Plugin.AiOptimizationEnabled, true);
             SetVal(Plugin.PathCacheDistance, 4.0f);
             // Path requests per frame are 2 here, against 5 in Normal and 8 in High, with the
@@ -206,7 +202,6 @@ namespace ValheimEngineOptimizer.Modules.AutoProfile
             SetVal(Plugin.PlayerUnscaledAnimations, true);
             SetVal(Plugin.VegetationSpawnOptimized, true);
 
-            // Tier 2
             SetVal(Plugin.TerrainMeshCacheEnabled, true);
             SetVal(Plugin.TerrainMeshCacheMaxMB, 32);
             SetVal(Plugin.GPUInstancingEnabled, true);
@@ -219,7 +214,6 @@ namespace ValheimEngineOptimizer.Modules.AutoProfile
             SetVal(Plugin.LOD2Quality, 0.15f);
             SetVal(Plugin.VanillaCameraCacheEnabled, true);
 
-            // Faza 3
             SetVal(Plugin.MipmapStreamingEnabled, true);
             SetVal(Plugin.MipmapStreamingBudgetMB, 512);
             SetVal(Plugin.MipmapStreamingMaxLevelReduction, 2);
@@ -231,7 +225,6 @@ namespace ValheimEngineOptimizer.Modules.AutoProfile
             SetVal(Plugin.ObjectPoolingEnabled, true);
             SetVal(Plugin.LightCullingEnabled, true);
 
-            // Faza 4
             SetVal(Plugin.AiOptimizationEnabled, true);
             SetVal(Plugin.PathCacheDistance, 2.0f);
             SetVal(Plugin.MaxPathRequestsPerFrame, 5);
@@ -268,7 +261,6 @@ namespace ValheimEngineOptimizer.Modules.AutoProfile
             SetVal(Plugin.PlayerUnscaledAnimations, true);
             SetVal(Plugin.VegetationSpawnOptimized, true);
 
-            // Tier 2
             SetVal(Plugin.TerrainMeshCacheEnabled, true);
             SetVal(Plugin.TerrainMeshCacheMaxMB, 64);
             SetVal(Plugin.GPUInstancingEnabled, true);
@@ -281,7 +273,6 @@ namespace ValheimEngineOptimizer.Modules.AutoProfile
             SetVal(Plugin.LOD2Quality, 0.2f);
             SetVal(Plugin.VanillaCameraCacheEnabled, true);
 
-            // Faza 3
             SetVal(Plugin.MipmapStreamingEnabled, false);
             SetVal(Plugin.MipmapStreamingBudgetMB, 1024);
             SetVal(Plugin.MipmapStreamingMaxLevelReduction, 1);
@@ -293,7 +284,6 @@ namespace ValheimEngineOptimizer.Modules.AutoProfile
             SetVal(Plugin.ObjectPoolingEnabled, true);
             SetVal(Plugin.LightCullingEnabled, false);
 
-            // Faza 4
             SetVal(Plugin.AiOptimizationEnabled, false);
             SetVal(Plugin.PathCacheDistance, 1.5f);
             SetVal(Plugin.MaxPathRequestsPerFrame, 8);
