@@ -61,10 +61,10 @@ namespace ValheimEngineOptimizer.Modules
                 // Both the section and the key must be registered through Name, otherwise the
                 // setting is skipped.
                 if (!Names.TryGetValue(definition.Section, out string[] sections) || !Names.TryGetValue(definition.Key, out string[] keys)) continue;
-                string localized = language ?? LocalizationHelper.GetLanguage();
+                string currentLanguage = language ?? LocalizationHelper.GetLanguage();
                 // The current language is tried first, then the rest in cyclic order; with Spanish
                 // (3) the order is 3, 0, 1, 2.
-                int start = localized == "Russian" ? 1 : localized == "Ukrainian" ? 2 : localized == "Spanish" ? 3 : 0;
+                int start = currentLanguage == "Russian" ? 1 : currentLanguage == "Ukrainian" ? 2 : currentLanguage == "Spanish" ? 3 : 0;
                 for (int offset = 0; offset < 4; offset++)
                 {
                     int index = (start + offset) % 4;

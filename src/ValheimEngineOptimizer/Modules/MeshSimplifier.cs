@@ -185,14 +185,14 @@ namespace ValheimEngineOptimizer.Modules
 
                 // Each unique vertex may take part in only one collapse per pass, since a collapse
                 // invalidates the adjacency and errors of its neighbours.
-                bool[] uniqueIsTouched = new bool[_uniquePositionsCache.Count];
-                for (int i = 0; i < uniqueIsTouched.Length; i++) uniqueIsTouched[i] = true;
+                bool[] uniqueUntouched = new bool[_uniquePositionsCache.Count];
+                for (int i = 0; i < uniqueUntouched.Length; i++) uniqueUntouched[i] = true;
 
                 int collapsedInIter = 0;
                 for (int sortedIdx = 0; sortedIdx < _sortedTrianglesCache.Count; sortedIdx++)
                 {
-                    int t_idx = _sortedTrianglesCache[sortedIdx];
-                    var t = _trianglesCache[t_idx];
+                    int triIdx = _sortedTrianglesCache[sortedIdx];
+                    var t = _trianglesCache[triIdx];
                     if (t.Deleted) continue;
 
                     int side = 0;
@@ -200,7 +200,7 @@ namespace ValheimEngineOptimizer.Modules
                     if (t.Err[2] < t.Err[0] && t.Err[2] < t.Err[1]) side = 2;
 
                     int u1 = t.U[side], u2 = t.U[(side + 1) % 3];
-                    if (u1 == u2 || !uniqueIsTouched[u1] || !uniqueIsTouched[u2]) continue;
+                    if (u1 == u2 || !uniqueUntouched[u1] || !uniqueUntouched[u2]) continue;
 
                     // When only u1 is on a border, the pair is swapped so that the border vertex
                     // is the one removed.
@@ -216,7 +216,7 @@ namespace ValheimEngineOptimizer.Modules
                         uniqueQuadrics[u1] += uniqueQuadrics[u2];
                         // The survivor takes over a removed border vertex's pin.
                         uniqueBoundaryFlags[u1] |= uniqueBoundaryFlags[u2];
-                        uniqueIsTouched[u1] = false; uniqueIsTouched[u2] = false;
+                        uniqueUntouched[u1] = false; uniqueUntouched[u2] = false;
 
                         float lerpFactor = 0.5f;
                         Vector3 p1 = _uniquePositionsCache[u1];

@@ -59,8 +59,8 @@ public static class ZDOOptimizer
             if (peerField != null)
             {
                 ParameterExpression pParam = Expression.Parameter(typeof(object), "peer");
-                MemberExpression cast = Expression.Field(Expression.Convert(pParam, peerType), peerField);
-                _getNetPeer = Expression.Lambda<Func<object, ZNetPeer>>(cast, pParam).Compile();
+                MemberExpression peerAccess = Expression.Field(Expression.Convert(pParam, peerType), peerField);
+                _getNetPeer = Expression.Lambda<Func<object, ZNetPeer>>(peerAccess, pParam).Compile();
             }
 
             // 2. Компоновка LINQ лямбды для TryGetSyncTime вместо GetValue рефлексии

@@ -112,9 +112,9 @@ namespace ValheimEngineOptimizer.Modules
             // Present wait is subtracted so time spent blocked on the GPU is not counted as CPU
             // work; the result is clamped at zero.
             double cpuMs = Math.Max(0.0, _timings[0].cpuMainThreadFrameTime - _timings[0].cpuMainThreadPresentWaitTime);
-            float update = GpuResolutionPolicy.NextScale(LastGpuMs, cpuMs, _scale, LargeSceneConfig.MinimumRenderScale.Value, LargeSceneConfig.TargetFPS.Value);
+            float nextScale = GpuResolutionPolicy.NextScale(LastGpuMs, cpuMs, _scale, LargeSceneConfig.MinimumRenderScale.Value, LargeSceneConfig.TargetFPS.Value);
             // Changes smaller than 0.001 are ignored so the resolution is not rewritten for noise.
-            if (Math.Abs(update - _scale) < 0.001f)
+            if (Math.Abs(nextScale - _scale) < 0.001f)
                 return;
             // Scaling starts from the smaller of screen height and original target, so 1440 screen
             // and 1080 target at scale 0.75 gives round(1080*0.75/8)*8 = 808.
@@ -123,13 +123,13 @@ namespace ValheimEngineOptimizer.Modules
             // written height.
             if (fullHeight < 240)
                 return;
-            _scale = update;
+            _scale = nextScale;
             // A scale at or near 1 writes back the exact original instead of a height rounded to a
             // multiple of 8.
-            _writtenResolution = (uint)(update >= 0.999f ? (int)_originalResolution : Math.Max(240, (int)Math.Round(fullHeight * update / 8f) * 8));
+            _writtenResolution = (uint)(nextScale >= 0.999f ? (int)_originalResolution : Math.Max(240, (int)Math.Round(fullHeight * nextScale / 8f) * 8));
             UpscaledFrameBuffer.m_autoTargetResolution = false;
             UpscaledFrameBuffer.m_targetResolutionVertical = _writtenResolution;
-            CurrentScale = update;
+            CurrentScale = nextScale;
         }
 
         private void RestoreResolution()

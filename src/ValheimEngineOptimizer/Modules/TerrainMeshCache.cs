@@ -222,11 +222,11 @@ namespace ValheimEngineOptimizer.Modules.Cache
                 if (WorldGenerator.instance == null)
                     return true;
 
-                var zdo = __instance.transform?.position;
-                if (zdo == null)
+                var position = __instance.transform?.position;
+                if (position == null)
                     return true;
 
-                Vector2i grid = GetGridPosition(zdo.Value);
+                Vector2i grid = GetGridPosition(position.Value);
 
                 // An edited cell drops both LOD variants so neither can be restored; a TerrainComp
                 // found here also puts the cell into the set for all later calls.
@@ -380,11 +380,11 @@ namespace ValheimEngineOptimizer.Modules.Cache
                 if (WorldGenerator.instance == null)
                     return;
 
-                var zdo = __instance.transform?.position;
-                if (zdo == null)
+                var position = __instance.transform?.position;
+                if (position == null)
                     return;
 
-                Vector2i grid = GetGridPosition(zdo.Value);
+                Vector2i grid = GetGridPosition(position.Value);
 
                 // Edited cells are never captured, so an edit is never baked into the cache.
                 if (_modifiedZones.Contains(grid) || IsHeightmapModified(__instance))
@@ -420,11 +420,11 @@ namespace ValheimEngineOptimizer.Modules.Cache
                 if (__instance == null || !(bool)__instance)
                     return;
 
-                var zdo = __instance.transform?.position;
-                if (zdo == null)
+                var position = __instance.transform?.position;
+                if (position == null)
                     return;
 
-                Vector2i grid = GetGridPosition(zdo.Value);
+                Vector2i grid = GetGridPosition(position.Value);
 
                 _modifiedZones.Add(grid);
 

@@ -533,13 +533,13 @@ namespace ValheimEngineOptimizer.Modules
             var inputBgLayout = inputBg.AddComponent<LayoutElement>();
             inputBgLayout.flexibleWidth = 1f;
 
-            string defaultStr = Convert.ToString(entry.BoxedValue, CultureInfo.InvariantCulture);
-            var inputText = MakeText("Text", inputBg.transform, defaultStr, 15, Color.white, FontStyle.Normal);
+            string currentStr = Convert.ToString(entry.BoxedValue, CultureInfo.InvariantCulture);
+            var inputText = MakeText("Text", inputBg.transform, currentStr, 15, Color.white, FontStyle.Normal);
             inputText.alignment = TextAnchor.MiddleCenter;
 
             var inputField = inputBg.AddComponent<InputField>();
             inputField.textComponent = inputText;
-            inputField.text = defaultStr;
+            inputField.text = currentStr;
 
             if (entry.SettingType == typeof(int)) inputField.contentType = InputField.ContentType.IntegerNumber;
             else if (entry.SettingType == typeof(float)) inputField.contentType = InputField.ContentType.DecimalNumber;

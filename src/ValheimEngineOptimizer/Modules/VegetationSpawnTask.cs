@@ -208,7 +208,7 @@ namespace ValheimEngineOptimizer.Modules
                 _rngStateInitialized = false;
                 _currentAttemptIndex = 0;
                 _currentPlacedCount = 0;
-                _tempVeg.Clear();
+                _surroundScores.Clear();
             }
 
             return true; 
@@ -218,7 +218,7 @@ namespace ValheimEngineOptimizer.Modules
         /// Surround-check scores of the candidates seen so far for the current entry; later
         /// candidates are compared against their average and maximum.
         /// </summary>
-        private readonly List<float> _tempVeg = new List<float>(32);
+        private readonly List<float> _surroundScores = new List<float>(32);
 
         private bool SpawnSingleVegetationGroup(ZoneSystem.ZoneVegetation zoneVegetation, long startTicks, long maxTicks)
         {
@@ -260,7 +260,7 @@ namespace ValheimEngineOptimizer.Modules
 
                 _currentAttemptIndex = 0;
                 _currentPlacedCount = 0;
-                _tempVeg.Clear();
+                _surroundScores.Clear();
                 _groupInitialized = true;
                 // Captured after the count draw, so a resumed call continues right after it.
                 _taskRngState = Random.state;
@@ -283,7 +283,7 @@ namespace ValheimEngineOptimizer.Modules
             // attempts; otherwise each wanted group gets one try.
             int totalAttempts = zoneVegetation.m_forcePlacement ? _currentGroupCount * 50 : _currentGroupCount;
 
-            for (int vegai = _currentAttemptIndex; vegai < totalAttempts; vegai++)
+            for (int attempt = _currentAttemptIndex; attempt < totalAttempts; attempt++)
             {
                 long now = Stopwatch.GetTimestamp();
                 // On timeout, the attempt index and the entry's random state are saved and the
@@ -291,7 +291,7 @@ namespace ValheimEngineOptimizer.Modules
                 // attempt on the next call.
                 if (now - startTicks >= maxTicks)
                 {
-                    _currentAttemptIndex = vegai;
+                    _currentAttemptIndex = attempt;
                     _taskRngState = Random.state;
                     Random.state = outerState;
                     return false; 
@@ -353,7 +353,7 @@ namespace ValheimEngineOptimizer.Modules
                     Vector3 samplePoint = i == 0 ? randomCenter : GetRandomPointInRadius(randomCenter, zoneVegetation.m_groupRadius);
                     // The integer overload gives a whole degree from 0 to 359. All four values are
                     // drawn before any filter, so a rejected sample still uses up its draws.
-                    float randomRotStorage = Random.Range(0, 360);
+                    float randomYaw = Random.Range(0, 360);
                     float rndScale = Random.Range(zoneVegetation.m_scaleMin, zoneVegetation.m_scaleMax);
                     float tilt1 = Random.Range(-zoneVegetation.m_randTilt, zoneVegetation.m_randTilt);
                     float tilt2 = Random.Range(-zoneVegetation.m_randTilt, zoneVegetation.m_randTilt);
@@ -369,12 +369,12 @@ namespace ValheimEngineOptimizer.Modules
                     if ((zoneVegetation.m_biome & biome) == Heightmap.Biome.None || (zoneVegetation.m_biomeArea & biomeArea) == 0)
                         continue;
 
-                    float waterDist = float.NaN;
+                    float staticSolidHeight = float.NaN;
                     if (zoneVegetation.m_snapToStaticSolid &&
-                        _zoneSystem.GetStaticSolidHeight(samplePoint, out waterDist, out Vector3 staticSolidNormal))
+                        _zoneSystem.GetStaticSolidHeight(samplePoint, out staticSolidHeight, out Vector3 staticSolidNormal))
                     {
                         // When a static solid is hit, its height and normal replace the ground's.
-                        samplePoint.y = waterDist;
+                        samplePoint.y = staticSolidHeight;
                         normal = staticSolidNormal;
                     }
 
@@ -459,18 +459,18 @@ namespace ValheimEngineOptimizer.Modules
 
                         // Every candidate's score is recorded. The first nine only fill the
                         // history and are never placed.
-                        _tempVeg.Add(sumVeg);
-                        if (_tempVeg.Count < 10) continue;
+                        _surroundScores.Add(sumVeg);
+                        if (_surroundScores.Count < 10) continue;
 
                         float maxVal = float.MinValue, total = 0f;
-                        for (int t = 0; t < _tempVeg.Count; t++)
+                        for (int t = 0; t < _surroundScores.Count; t++)
                         {
-                            float val = _tempVeg[t];
+                            float val = _surroundScores[t];
                             if (val > maxVal) maxVal = val;
                             total += val;
                         }
 
-                        float avg = total / _tempVeg.Count;
+                        float avg = total / _surroundScores.Count;
                         // The threshold lies between the average and the best score so far:
                         // average 2, max 6 and factor 0.5 give 2 + 4 × 0.5 = 4.
                         float threshold = avg + (maxVal - avg) * zoneVegetation.m_surroundBetterThanAverage;
@@ -491,14 +491,14 @@ namespace ValheimEngineOptimizer.Modules
                     // The extra Random.value is drawn only when the chance is positive.
                     if (zoneVegetation.m_chanceToUseGroundTilt > 0f && Random.value <= zoneVegetation.m_chanceToUseGroundTilt)
                     {
-                        Quaternion originalRot = Quaternion.Euler(0f, randomRotStorage, 0f);
+                        Quaternion originalRot = Quaternion.Euler(0f, randomYaw, 0f);
                         // Forward is taken perpendicular to both the normal and the random
                         // heading, so up follows the ground while the heading stays random.
                         rotation = Quaternion.LookRotation(Vector3.Cross(normal, originalRot * Vector3.forward), normal);
                     }
                     else
                     {
-                        rotation = Quaternion.Euler(tilt1, randomRotStorage, tilt2);
+                        rotation = Quaternion.Euler(tilt1, randomYaw, tilt2);
                     }
 
                     // A destroyed parent ends this entry early with the random state restored;
