@@ -56,7 +56,7 @@ namespace ValheimEngineOptimizer.Modules
             if (znv != null && znv.GetZDO() != null) prefabHash = znv.GetZDO().GetPrefab();
             // Falls back to the name hash with "(Clone)" removed, so instances map to the same
             // hash as their prefab.
-            if (prefabHash == 0) prefabHash = StringExtensionMethods.GetStableHashCode(go.name.Replace("(Clone)", "").Trim());
+            if (prefabHash == 0) prefabHash = go.name.Replace("(Clone)", "").Trim().GetStableHashCode();
 
             if (_nonBatchablePrefabHashes.Contains(prefabHash)) return true;
 
@@ -84,7 +84,7 @@ namespace ValheimEngineOptimizer.Modules
                         GameObject go = prefabs[i];
                         if (go == null) continue;
 
-                        int hash = StringExtensionMethods.GetStableHashCode(go.name);
+                        int hash = go.name.GetStableHashCode();
                         if (_nonBatchablePrefabHashes.Contains(hash)) continue;
 
                         if (IsNonBatchable(go)) _nonBatchablePrefabHashes.Add(hash);
@@ -99,7 +99,7 @@ namespace ValheimEngineOptimizer.Modules
                         GameObject go = nonNetPrefabs[i];
                         if (go == null) continue;
 
-                        int hash = StringExtensionMethods.GetStableHashCode(go.name);
+                        int hash = go.name.GetStableHashCode();
                         if (_nonBatchablePrefabHashes.Contains(hash)) continue;
 
                         if (IsNonBatchable(go)) _nonBatchablePrefabHashes.Add(hash);

@@ -118,9 +118,8 @@ namespace ValheimEngineOptimizer.Modules
             // No explicit frame target: derive one from the measured framerate. The smoothed
             // frame time tracks the real FPS, floored at 1/144 s (6.94 ms) so the scheduler
             // never assumes a target faster than 144 FPS.
-            float measuredMs = Mathf.Max(Time.smoothDeltaTime * 1000f, 1000f / 144f);
             // Example: smoothDeltaTime 0.004 s gives 4 ms, raised to the 6.94 ms floor.
-            _targetFrameTimeMs = measuredMs;
+            _targetFrameTimeMs = Mathf.Max(Time.smoothDeltaTime * 1000f, 1000f / 144f);
         }
 
         /// <summary>

@@ -241,10 +241,9 @@ namespace ValheimEngineOptimizer.Modules
                         return instance.CachedGameObject;
                     }
 
-                    Transform parent = _poolParent != null ? _poolParent : null;
                     // A miss creates a fresh instance that is tracked as active and pooled when it
                     // is later destroyed.
-                    GameObject created = Instantiate(original, position, rotation, parent);
+                    GameObject created = Instantiate(original, position, rotation, _poolParent);
                     // Keeps the clean name so later hashing of this instance's name needs no
                     // suffix stripping.
                     created.name = original.name;

@@ -487,7 +487,7 @@ public static class RuntimeConfigDispatcher
         }
         else if (key.Contains("Scene LOD Far Distance") || key.Contains("Дистанция отключения LOD"))
         {
-            VPO_WATER.Modules.ENGINE.SceneLODOptimizer.FarDistance = Plugin.SceneLODFarDist.Value;
+            SceneLODOptimizer.FarDistance = Plugin.SceneLODFarDist.Value;
         }
     }
 
@@ -542,7 +542,7 @@ public static class RuntimeConfigDispatcher
 
         VanillaCameraCachePatches.Enabled = Plugin.VanillaCameraCacheEnabled.Value;
         RenderOptimizer.DefaultLayerCullDistance = Plugin.DefaultLayerCullDist.Value;
-        VPO_WATER.Modules.ENGINE.SceneLODOptimizer.FarDistance = Plugin.SceneLODFarDist.Value;
+        SceneLODOptimizer.FarDistance = Plugin.SceneLODFarDist.Value;
         RenderOptimizer.ApplyCameraCullDistances(Camera.main);
     }
 

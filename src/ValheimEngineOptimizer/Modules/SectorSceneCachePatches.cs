@@ -30,8 +30,8 @@ namespace ValheimEngineOptimizer.Modules
         /// Field refs to the scene's working lists of near and distant objects, read after a scan
         /// to find objects not yet created.
         /// </summary>
-        private static readonly AccessTools.FieldRef<ZNetScene, System.Collections.Generic.List<ZDO>> Near = AccessTools.FieldRefAccess<ZNetScene, System.Collections.Generic.List<ZDO>>("m_tempCurrentObjects");
-        private static readonly AccessTools.FieldRef<ZNetScene, System.Collections.Generic.List<ZDO>> Far = AccessTools.FieldRefAccess<ZNetScene, System.Collections.Generic.List<ZDO>>("m_tempCurrentDistantObjects");
+        private static readonly AccessTools.FieldRef<ZNetScene, List<ZDO>> Near = AccessTools.FieldRefAccess<ZNetScene, List<ZDO>>("m_tempCurrentObjects");
+        private static readonly AccessTools.FieldRef<ZNetScene, List<ZDO>> Far = AccessTools.FieldRefAccess<ZNetScene, List<ZDO>>("m_tempCurrentDistantObjects");
 
         public static void Invalidate() => _revision++;
         [HarmonyPatch(typeof(ZDOMan), "AddToSector"), HarmonyPostfix] private static void Added() => Invalidate();

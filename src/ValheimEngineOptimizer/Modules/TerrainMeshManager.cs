@@ -96,10 +96,9 @@ namespace ValheimEngineOptimizer.Modules
             // 0.00003.
             if (multiplier > 1f)
             {
-                float divisor = multiplier;
                 // This runs after every SetEnv, which is relied on to set the density fresh each
                 // time so the division does not build up.
-                RenderSettings.fogDensity = Mathf.Max(RenderSettings.fogDensity / divisor, 0.00003f);
+                RenderSettings.fogDensity = Mathf.Max(RenderSettings.fogDensity / multiplier, 0.00003f);
             }
         }
     }

@@ -43,7 +43,7 @@ namespace ValheimEngineOptimizer.Modules
                     else
                         budgetMB = 1024;
                 }
-                QualitySettings.streamingMipmapsMemoryBudget = (float)budgetMB;
+                QualitySettings.streamingMipmapsMemoryBudget = budgetMB;
 
                 // With streaming enabled, we usually set the limit to 0 (full resolution) 
                 // to let the streaming system handle it based on budget.

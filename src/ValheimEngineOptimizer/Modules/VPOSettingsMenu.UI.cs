@@ -19,7 +19,7 @@ namespace ValheimEngineOptimizer.Modules
     [HarmonyPatch]
     public static class VPOSettingsMenu
     {
-        public static BepInEx.Configuration.ConfigFile ConfigInstance;
+        public static ConfigFile ConfigInstance;
 
         public static KeyCode MenuHotkey = KeyCode.F6;
         public static KeyCode BatchHotkey = KeyCode.F7;
@@ -29,7 +29,7 @@ namespace ValheimEngineOptimizer.Modules
         private static GameObject _tooltipGO;
         private static Text _tooltipText;
 
-        private static readonly List<System.Action> _uiRefreshCallbacks = new List<System.Action>(64);
+        private static readonly List<Action> _uiRefreshCallbacks = new List<Action>(64);
 
         #region MAIN MENU INTEGRATION & HOTKEYS
 

@@ -164,7 +164,7 @@ namespace ValheimEngineOptimizer.Modules
             }
 
             float cap = budgetMs;
-            float maxBudget = (float)ZoneSystemPlaceVegetationPatch.MaxBudgetMs;
+            float maxBudget = ZoneSystemPlaceVegetationPatch.MaxBudgetMs;
 
             if (Player.m_localPlayer != null)
             {
@@ -448,7 +448,7 @@ namespace ValheimEngineOptimizer.Modules
                             for (int k = 0; k < 6; k++) // 6 samples per layer
                             {
                                 // Six points at 60° steps around each ring.
-                                float angle = (float)k / 6f * Mathf.PI * 2f;
+                                float angle = k / 6f * Mathf.PI * 2f;
                                 Vector3 addPoint = samplePoint + new Vector3(Mathf.Sin(angle) * r, 0f, Mathf.Cos(angle) * r);
                                 
                                 float veg = hmap.GetVegetationMask(addPoint);

@@ -31,7 +31,7 @@ namespace VPO_WATER.Modules.ENGINE
                     // A null from the maximum property falls back to the boxed processor count
                     // before unboxing to int.
                     int maxCount = maxCountProperty != null
-                        ? (int)(maxCountProperty.GetValue(null, null) ?? (object)SystemInfo.processorCount)
+                        ? (int)(maxCountProperty.GetValue(null, null) ?? SystemInfo.processorCount)
                         : SystemInfo.processorCount;
                     target = Mathf.Max(1, maxCount);
                 }
